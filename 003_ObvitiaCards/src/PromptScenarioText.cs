@@ -18,6 +18,8 @@ public static class PromptScenarioText
         PromptScenario.Interview => "interview",
         PromptScenario.Sales => "sales",
         PromptScenario.Support => "support",
+        PromptScenario.Recruiting => "recruiting",
+        PromptScenario.General => "general",
         _ => "interview",
     };
 
@@ -34,6 +36,8 @@ public static class PromptScenarioText
         PromptScenario.Interview => "求职面试",
         PromptScenario.Sales => "销售通话",
         PromptScenario.Support => "客服",
+        PromptScenario.Recruiting => "招聘面试",
+        PromptScenario.General => "通用会议",
         _ => "求职面试",
     };
 
@@ -43,6 +47,8 @@ public static class PromptScenarioText
         PromptScenario.Interview => "对方是面试官。按面试题型分类，行为题走 STAR，选材来自你的故事库。",
         PromptScenario.Sales => "对方是客户。按价格/异议/竞品/能力分类，只用你上传的产品材料里的事实 —— 材料里没有的，它会说没有，不会替你编一个数字。",
         PromptScenario.Support => "对方是客户。按故障/操作/情绪/账单分类，只用你上传的知识库里的事实 —— 一句自信的错误指引比承认查不到代价大得多。",
+        PromptScenario.Recruiting => "对方是候选人。对照你上传的 JD 听他的回答，提示还没答到的要点和可以追问的问题。",
+        PromptScenario.General => "对方是同事或合作方。归纳刚提出的问题和提议，给出可以直接说的回应，只用会议里和你材料里的事实。",
         _ => "",
     };
 

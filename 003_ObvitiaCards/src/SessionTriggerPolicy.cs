@@ -5,6 +5,8 @@ public enum PromptScenario
     Interview,
     Sales,
     Support,
+    Recruiting,
+    General,
 }
 
 /// <summary>
