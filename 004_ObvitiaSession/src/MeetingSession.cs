@@ -58,7 +58,7 @@ public sealed class MeetingSession : IAsyncDisposable
         // track.
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-        if (mode == MeetingMode.VideoMeeting)
+        if (mode == MeetingMode.OnlineMeeting)
         {
             // In a video meeting there are two tracks. System audio maps to SttTrack.Remote and
             // the local device to SttTrack.Local, each with its own key and stream.
@@ -158,9 +158,16 @@ public sealed class MeetingSession : IAsyncDisposable
                     track.Assembler.Process(msg);
                     var fin = track.Assembler.Finalized;
                     changed = fin.Count > track.MergedCount;
+                    // A late translation updates the assembler's last line in place; its merged copy follows.
+                    if (track.MergedCount > 0 && fin[track.MergedCount - 1].Translation != _merged[track.LastMergedAt].Translation)
+                    {
+                        _merged[track.LastMergedAt] = fin[track.MergedCount - 1] with { Origin = track.Label };
+                        changed = true;
+                    }
                     for (var i = track.MergedCount; i < fin.Count; i++)
                     {
                         _merged.Add(fin[i] with { Origin = track.Label });
+                        track.LastMergedAt = _merged.Count - 1;
                     }
 
                     track.MergedCount = fin.Count;
@@ -234,6 +241,8 @@ public sealed class MeetingSession : IAsyncDisposable
         /// Count of this track's assembler Finalized entries already copied into the merge.
         /// </summary>
         public int MergedCount;
+        /// <summary>Where this track's last merged line sits in the merge.</summary>
+        public int LastMergedAt;
         public string? FailureReason;
         public Task? Pump;
         public readonly TranscriptAssembler Assembler = new();
