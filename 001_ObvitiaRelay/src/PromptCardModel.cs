@@ -49,4 +49,15 @@ public static class PromptCardModel
         // non-blank selection is returned untrimmed.
         return string.IsNullOrWhiteSpace(selectedModel) ? null : selectedModel;
     }
+
+    /// <summary>Where card requests go: the upstream, the model id sent to it and its token-limit field.</summary>
+    public sealed record ChatRouting(string? ChatUpstream, string Model, string TokenLimitKey);
+
+    /// <summary><see cref="Routing"/> is null when no model resolves.</summary>
+    public sealed record Resolution(ChatRouting? Routing);
+
+    public static Resolution Resolve(Entitlement entitlement) =>
+        new(Resolve(entitlement.ChatUpstream, entitlement.SelectedModel) is { } model
+            ? new ChatRouting(entitlement.ChatUpstream, model, TokenLimitKey(entitlement.ChatUpstream))
+            : null);
 }

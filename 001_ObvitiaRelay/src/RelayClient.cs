@@ -8,11 +8,13 @@ namespace Obvitia.Relay;
 
 /// <summary>relay 非 2xx 响应。<see cref="Code"/> 取自 relay 信封
 /// {error:{code,message}}。</summary>
-public sealed class RelayException(HttpStatusCode status, string? code, string message)
+public sealed class RelayException(HttpStatusCode status, string? code, string message, string? failureScope = null)
     : Exception($"relay {(int)status} {code}: {message}")
 {
     public HttpStatusCode StatusCode { get; } = status;
     public string? Code { get; } = code;
+    /// <summary>For a 5xx, which side failed (the relay or its upstream), from the envelope's <c>scope</c>.</summary>
+    public string? FailureScope { get; } = failureScope;
 }
 
 /// <summary>中转 API 的强类型客户端。</summary>
@@ -92,13 +94,14 @@ public sealed class RelayClient
     private static async Task ThrowIfFailed(HttpResponseMessage r, CancellationToken ct)
     {
         if (r.IsSuccessStatusCode) return;
-        string? code = null, message = null;
+        string? code = null, message = null, scope = null;
         try
         {
             // An empty or non-JSON body throws JsonException here and is swallowed.
             var env = await r.Content.ReadFromJsonAsync<ErrorEnvelope>(cancellationToken: ct);
             code = env?.Error?.Code;
             message = env?.Error?.Message;
+            scope = env?.Error?.Scope;
         }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or HttpRequestException)
         {
@@ -106,11 +109,12 @@ public sealed class RelayClient
         }
         // Message falls back from the envelope to the reason phrase to fixed text; Code stays null
         // when the body is not the envelope.
-        throw new RelayException(r.StatusCode, code, message ?? r.ReasonPhrase ?? "无错误正文");
+        throw new RelayException(r.StatusCode, code, message ?? r.ReasonPhrase ?? "无错误正文", scope);
     }
 
     private sealed record ErrorEnvelope([property: JsonPropertyName("error")] ErrorBody? Error);
     private sealed record ErrorBody(
         [property: JsonPropertyName("code")] string? Code,
-        [property: JsonPropertyName("message")] string? Message);
+        [property: JsonPropertyName("message")] string? Message,
+        [property: JsonPropertyName("scope")] string? Scope = null);
 }

@@ -27,7 +27,8 @@ public sealed record Entitlement(
     [property: JsonPropertyName("selectedModel")] string SelectedModel,
     [property: JsonPropertyName("chatUpstream")] string ChatUpstream,
     [property: JsonPropertyName("workspaceEnabled")] bool WorkspaceEnabled,
-    [property: JsonPropertyName("quota")] QuotaInfo Quota);
+    [property: JsonPropertyName("quota")] QuotaInfo Quota,
+    [property: JsonPropertyName("inviteCodeExpiresAt")] string? InviteCodeExpiresAt = null);
 
 /// <summary>
 /// These fields are snake_case, unlike the other records; ExpiresAt stays an unparsed string.

@@ -50,9 +50,9 @@ public sealed class MeetingArchiveWriter
             : base($"archive root unavailable: {path} ({underlying})") { }
     }
 
-    public sealed class SummaryExistsException : Exception
+    public sealed class SummaryExistsException(string path) : Exception($"summary already exists: {path}")
     {
-        public string Path { get; }
+        public string Path { get; } = path;
     }
 
     public sealed class EmptySummaryException : Exception

@@ -138,9 +138,9 @@ public static partial class MeetingSummaryTranslator
         public string Translation { get; init; } = "";
     }
 
-    public sealed partial class TranslationException : Exception
+    public sealed partial class TranslationException(FailureKind kind, string message) : Exception(message)
     {
-        public FailureKind Kind { get; }
+        public FailureKind Kind { get; } = kind;
     }
 
     public enum FailureKind

@@ -18,9 +18,9 @@ public static partial class MeetingTitleGenerator
 
     private static readonly char[] Newlines = ['\n', '\v', '\f', '\r', '\u0085', '\u2028', '\u2029'];
 
-    public sealed partial class TitleException : Exception
+    public sealed partial class TitleException(FailureKind kind, string message) : Exception(message)
     {
-        public FailureKind Kind { get; }
+        public FailureKind Kind { get; } = kind;
     }
 
     public enum FailureKind

@@ -87,11 +87,11 @@ public sealed class SummaryTree
             else
             {
                 (int _, Node parent, int parentDepth) = stack[^1];
-                // Past the depth limit, a deeper bullet attaches to the nearest second-level entry
-                // on the stack, so "a > b > c" stores c as a sibling of b.
+                // Past the depth limit, a deeper bullet attaches to the parent of the nearest
+                // second-level entry on the stack, so "a > b > c" stores c as a sibling of b.
                 if (parentDepth >= MaxDepth - 1)
                 {
-                    (int Indent, Node Node, int Depth) top = stack.Last(e => e.Depth == MaxDepth - 1);
+                    (int Indent, Node Node, int Depth) top = stack.Last(e => e.Depth == MaxDepth - 2);
                     parent = top.Node;
                     parentDepth = top.Depth;
                 }
