@@ -46,11 +46,11 @@ public sealed class AnalystMemoryStore
         // A directory at the path is reported as Unreadable rather than None, so callers do not
         // treat it as an empty store.
         if (Directory.Exists(FilePath))
-            return new AnalystMemory(AnalystMemoryStatus.Unreadable, "", errorKind: "Directory");
+            return new AnalystMemory(AnalystMemoryStatus.Unreadable, "", ErrorKind: "Directory");
         if (!File.Exists(FilePath))
             return AnalystMemory.None;
         if (!TryReadRaw(out string text, out string? errorKind))
-            return new AnalystMemory(AnalystMemoryStatus.Unreadable, "", errorKind: errorKind);
+            return new AnalystMemory(AnalystMemoryStatus.Unreadable, "", ErrorKind: errorKind);
         // Whitespace-only files read as None, so an empty-looking file never produces an empty
         // fenced block.
         var trimmed = text.Trim();
@@ -65,14 +65,14 @@ public sealed class AnalystMemoryStore
     public AnalystMemoryAppend Append(IEnumerable<string> notes)
     {
         if (Directory.Exists(FilePath))
-            return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Refused, 0, errorKind: "Directory");
+            return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Refused, 0, ErrorKind: "Directory");
         string current;
         if (File.Exists(FilePath))
         {
             // 磁盘上有东西却读不出来:拒绝写入 ——
             // 否则下面会用新条目整体覆盖,不可恢复地毁掉一段读不出来的原文。
             if (!TryReadRaw(out current, out string? errorKind))
-                return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Refused, 0, errorKind: errorKind);
+                return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Refused, 0, ErrorKind: errorKind);
         }
         else
             current = "";
@@ -107,7 +107,7 @@ public sealed class AnalystMemoryStore
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException
                                         or NotSupportedException)
         {
-            return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Refused, 0, errorKind: ex.GetType().Name);
+            return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Refused, 0, ErrorKind: ex.GetType().Name);
         }
         return new AnalystMemoryAppend(AnalystMemoryAppendOutcome.Written, added);
     }

@@ -41,6 +41,8 @@ public partial class App : Application
             LogCrash("UnobservedTaskException", args.Exception);
             args.SetObserved();
         };
+        ObvitiaWindowFrame.Register();
+        ObvitiaWindowIcon.Register();
         base.OnStartup(e);
     }
 

@@ -55,7 +55,7 @@ public partial class InviteCodeWindow : Window
         {
             // 用被验证的码本身构造探测 client（没有已存 token 能代表这一问），
             // 命中总闸语义与 `RelayClient.GetEntitlementAsync` XML doc 同款。
-            var probe = new RelayClient(new Uri("https://relay.example"), code, null);
+            var probe = new RelayClient(AppConfig.Load().RelayBaseUrl, code, null);
             // Uses no cancellation token, so the request ends only by completing, failing, or
             // timing out on its own.
             await probe.GetEntitlementAsync(CancellationToken.None);

@@ -47,10 +47,7 @@ public sealed class LayoutSettings
     public double Opacity { get; set; } = 1.0;
 
     /// <summary>layout.json 路径：`%APPDATA%/Obvitia/`（IslandLayoutStore.swift:25-29 同款）。</summary>
-    public static string FilePath =>
-        Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Obvitia", "layout.json");
+    public static string FilePath => Path.Combine(Obvitia.Session.UserFolders.RoamingObvitia, "layout.json");
 
     /// <summary>
     /// For example, FontStep 7 becomes 4 and -5 becomes -2. Opacity 0.1 becomes 0.30 and 1.5

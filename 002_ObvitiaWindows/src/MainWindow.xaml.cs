@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         InviteButton.Visibility = Visibility.Collapsed;
         _config = (AppConfig)cfg;
 
-        var services = new[] { CloudService.StreamingTranscription, CloudService.Translation };
+        var services = new[] { CloudService.ObvitiaRelay, CloudService.Soniox };
         if (!_userGate.IsConsentGiven(services))
         {
             ShowBanner("开始之前需要你的同意：「线上会议」模式采的是系统正在播放的声音 —— 也就是会议里其他参会者的声音。点「开始会议」查看同意书。");
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
         // one final row to time against.
         if (cal.SelfSpeaker == null && finalized.Count > 0 &&
             cal.Progress(finalized[^1].StartMs ?? 0, 2000)
-                == SpeakerCalibration.ProgressState.Finished)
+                == SpeakerCalibration.ProgressState.Ready)
             cal.Finish();
 
         // The three single-mic columns are always rebuilt from scratch, so each rebuild walks
@@ -430,7 +430,7 @@ public partial class MainWindow : Window
         }
         // Without persisted consent for the services this mode streams to, the dialog is where
         // consent is granted.
-        var services = new[] { CloudService.StreamingTranscription, CloudService.Translation };
+        var services = new[] { CloudService.ObvitiaRelay, CloudService.Soniox };
         if (!_userGate.IsConsentGiven(services))
         {
             var dlg = new ConsentWindow(_userGate) { Owner = this };
@@ -454,9 +454,9 @@ public partial class MainWindow : Window
             _relay = relay;
 
             var ent = await relay.GetEntitlementAsync();
-            // The card model comes from the entitlement. The field's initial value is only used
-            // until a start reaches this point.
-            _cardModel = ent.SelectedModel;
+            // The card model comes from the entitlement, through the server-owned card model controls.
+            // The field's initial value is only used until a start reaches this point.
+            _cardModel = PromptCardModel.Resolve(ent.ChatUpstream, ent.SelectedModel) ?? ent.SelectedModel;
 
             // The two pickers form one two-way pair; an unsupported or identical pair means no translation.
             var a = LangOf(LangABox);
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
             // The topology is fixed for the whole meeting at start; the setup section is hidden
             // while the meeting runs.
             _dual = TopoDual.IsChecked == true;
-            var mode = _dual ? MeetingMode.Dual : MeetingMode.ZhMasterBilateral;
+            var mode = _dual ? MeetingMode.OnlineMeeting : MeetingMode.FaceToFace;
             _profileContext = ProfileStore.Load(out var profileErr) is { } prof
                 ? TierAProfileRenderer.RenderProfile(prof) : "";
             if (profileErr is not null) ProfileStatus.Text = "⚠ " + profileErr;
@@ -729,7 +729,7 @@ public partial class MainWindow : Window
         {
             _lastConsentCheck = DateTimeOffset.Now;
             var state = _userGate.ReadConsentState(
-                new[] { CloudService.StreamingTranscription, CloudService.Translation });
+                new[] { CloudService.ObvitiaRelay, CloudService.Soniox });
             // Only an explicit false stops card generation. A null (unknown) state lets the
             // meeting continue.
             if (state == false)
@@ -742,13 +742,12 @@ public partial class MainWindow : Window
         var outcome = _trigger.Poll(_clock.Now(DateTimeOffset.Now.ToUnixTimeMilliseconds()));
         switch (outcome)
         {
-            case TriggerOutcome.FireQuestion:
+            case TriggerOutcome.Fire:
                 _ = RequestCardAsync();
                 break;
-            // Deliberately not shown anywhere: a wrong "this looks unfinished" hint is actively harmful.
-            case TriggerOutcome.FireCorrectionHint:
-            case TriggerOutcome.NothingYet:
-            case TriggerOutcome.Suppressed:
+            case TriggerOutcome.Waiting:
+            case TriggerOutcome.FilteredAsNoise:
+            case TriggerOutcome.RateLimited:
                 break;
         }
     }
@@ -763,13 +762,13 @@ public partial class MainWindow : Window
         if (MaterialsButton != null)
             MaterialsButton.Content = scenario switch
             {
-                PromptScenario.Product        => "产品资料（介绍 / 价格 / 案例）",
-                PromptScenario.KnowledgeBase  => "知识库（操作 / 政策 / 限制）",
+                PromptScenario.Sales          => "产品资料（介绍 / 价格 / 案例）",
+                PromptScenario.Support        => "知识库（操作 / 政策 / 限制）",
                 _                             => "面试资料 (CV / JD)",
             };
         // Persist only after startup has restored the saved choice, so it is not overwritten.
         if (_uiReady)
-            new MeetingPrefs { Scenario = PromptScenarioText.Wire(scenario) }.Save();
+            MeetingPrefs.Update(p => p.Scenario = PromptScenarioText.Wire(scenario));
     }
 
     private async Task RequestCardAsync()
@@ -844,7 +843,7 @@ public partial class MainWindow : Window
                 _relay = new RelayClient(eps.Current, _config!.SubscriptionToken);
                 // After switching, the model is re-read from the new endpoint. If that fails, the
                 // previous model name is kept.
-                try { var e2 = await _relay.GetEntitlementAsync(); _cardModel = e2.SelectedModel; }
+                try { var e2 = await _relay.GetEntitlementAsync(); _cardModel = PromptCardModel.Resolve(e2.ChatUpstream, e2.SelectedModel) ?? e2.SelectedModel; }
                 catch { /* model list from fallback may differ */ }
                 CardStatus.Text = $"已切换备用服务端 · {eps.Current.Host}";
                 AutoLog($"ENDPOINT_FAILOVER {eps.Current}");

@@ -28,18 +28,15 @@ public class AppConfig
     /// <summary>The Soniox real-time endpoint: the <c>soniox_endpoint</c> setting, else the provider's.</summary>
     public static Uri SonioxStreamingEndpoint => UriSetting(Read(), "soniox_endpoint") ?? DefaultSonioxEndpoint;
 
-    /// <summary>The saved configuration, or <see cref="Missing"/> when no invite code is saved (or the file is unreadable).</summary>
+    /// <summary>The saved configuration, or <see cref="Missing"/> (still with the relay settings) when no invite code is saved or the file is unreadable.</summary>
     public static AppConfig Load()
     {
         var json = Read();
+        var relay = UriSetting(json, "relay_base_url") ?? DefaultRelayBaseUrl;
+        var fallback = UriSetting(json, "relay_fallback_url");
         if (json?["subscription_token"] is not JsonValue value || !value.TryGetValue<string>(out var token)
-            || string.IsNullOrWhiteSpace(token)) return new Missing();
-        return new AppConfig
-        {
-            SubscriptionToken = token,
-            RelayBaseUrl = UriSetting(json, "relay_base_url") ?? DefaultRelayBaseUrl,
-            RelayFallbackUrl = UriSetting(json, "relay_fallback_url"),
-        };
+            || string.IsNullOrWhiteSpace(token)) return new Missing { RelayBaseUrl = relay, RelayFallbackUrl = fallback };
+        return new AppConfig { SubscriptionToken = token, RelayBaseUrl = relay, RelayFallbackUrl = fallback };
     }
 
     /// <summary>Saves the invite code, keeping the other settings. IO errors reach the caller.</summary>

@@ -10,7 +10,7 @@ public class EnvironmentCollection;
 [Collection("environment")]
 public class SettingsAndConsentTests
 {
-    static string TempRoot()
+    internal static string TempRoot()
     {
         var root = Path.Combine(Path.GetTempPath(), "obvitia-" + Guid.NewGuid().ToString("N"));
         UserFolders.RedirectForTests(root);
