@@ -173,13 +173,13 @@ public static class FirstRunHost
 
     public static string ScenarioTitle(PromptScenario s) => Loc.T(s switch
     {
-        PromptScenario.GeneralInterview => Strings.ScenarioInterview,
+        PromptScenario.Interview => Strings.ScenarioInterview,
         PromptScenario.Recruiting => Strings.ScenarioRecruiting,
         PromptScenario.Sales => Strings.ScenarioSales,
-        PromptScenario.CustomerSupport => Strings.ScenarioSupport,
+        PromptScenario.Support => Strings.ScenarioSupport,
         PromptScenario.General => Strings.ScenarioGeneral,
         _ => Strings.ScenarioInterview,
     });
-    public static string LanguageName(AppLanguage l) => T(l == AppLanguage.Chinese ? "languageNameZh" : "languageNameEn");
+    public static string LanguageName(AppLanguage l) => T(l == AppLanguage.Zh ? "languageNameZh" : "languageNameEn");
     public static string T(string key) => OnboardingCopy.Get(key, Loc.I.Language.Wire());
 }

@@ -81,6 +81,9 @@ public partial class MainWindow : Window
         _cardTick.Tick  += (_, _) => OnCardTick();
         Loaded += (_, _) =>
         {
+            // The first-run guide comes first: on a first launch, or to resume a guide closed half way.
+            if (FirstRunHost.Flow.Step is not null)
+                new OnboardingWindow(_userGate, scenario => new ProfileWindow(scenario) { Owner = this }) { Owner = this }.ShowDialog();
             // Readiness runs on Loaded, not in the constructor, because it may open an owned modal
             // dialog that needs a shown owner.
             EvaluateReadiness();

@@ -3,7 +3,6 @@ using System.Windows;
 using Obvitia.Cards;
 using Obvitia.Cards.Onboarding;
 using Obvitia.Session;
-using Obvitia.Session.Diagnostics;
 using Obvitia.Session.Localization;
 
 namespace Obvitia.Windows;
@@ -14,15 +13,15 @@ public partial class OnboardingWindow : Window
     // this install sends and, when a meeting runs, the cloud transcription service.
     private static readonly CloudService[] Destinations =
     [
-        CloudService.AzureTranslatorRelay,
-        CloudService.AzureSpeech,
+        CloudService.ObvitiaRelay,
+        CloudService.Soniox,
     ];
 
     private readonly UserConsentGate _gate;
     private readonly Func<PromptScenario, Window> _openMaterials;
     private readonly System.Windows.Threading.DispatcherTimer _permissionPoll =
         new() { Interval = TimeSpan.FromSeconds(1) };
-    private bool? _lastMic; // last observed microphone access, for allow-detection
+    private FirstRunHost.MicrophoneAccess? _lastMic; // last observed microphone access, for allow-detection
     private MainUseStepPanel? _mainUse;
     private bool _languageSaveFailed; // last language write failed → show a note, keep UI
 
@@ -78,7 +77,7 @@ public partial class OnboardingWindow : Window
                 }
                 // The dialog is modal. Consent is read again afterwards, and if the user did not
                 // agree the step stays put.
-                new ConsentWindow(_gate, required: false) { Owner = this }.ShowDialog();
+                new ConsentWindow(_gate) { Owner = this }.ShowDialog();
                 if (_gate.IsConsentGiven(Destinations))
                     Go(flow.Next());
                 break;
@@ -193,7 +192,7 @@ public partial class OnboardingWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 14, 0),
         });
-        foreach (var lang in new[] { AppLanguage.Chinese, AppLanguage.English })
+        foreach (var lang in new[] { AppLanguage.Zh, AppLanguage.En })
         {
             var rb = new System.Windows.Controls.RadioButton
             {
@@ -516,7 +515,7 @@ public static class OrgPolicyRows
         }
         // Chinese text joins with the ideographic comma 、 and other languages with ", ".
         Row(T("orgAllowedCallTypes"), string.Join(
-            Loc.I.Language == Obvitia.Session.Localization.AppLanguage.Chinese ? "、" : ", ",
+            Loc.I.Language == Obvitia.Session.Localization.AppLanguage.Zh ? "、" : ", ",
             policy.AllowedCallTypes.Select(FirstRunHost.ScenarioTitle)), panel);
         Row(T("orgSummaryExport"), Allowed(policy.SummaryExport), panel);
         Row(T("orgFollowUpEmail"), Allowed(policy.FollowUpEmail), panel);
@@ -553,16 +552,4 @@ public static class OrgPolicyRows
     }
 
     internal static string Allowed(bool b) => T(b ? "orgAllowed" : "orgNotAllowed");
-}
-
-/// Feature flag for the People library. While off, the People library is not used.
-public static class PeopleFeature
-{
-    /// <summary>
-    /// This is constant false, so code gated on it never runs.
-    /// </summary>
-    public static bool Enabled => false;
-
-    internal static PeopleLibrary DefaultLibrary() =>
-        new(Path.Combine(UserFolders.LocalObvitia, "people"));
 }

@@ -583,3 +583,15 @@ public partial class PersonWindow : Window
     private sealed record SectionEditor(string Key, CounterpartSchema.Kind Kind, bool IsHeader,
         TextBox Box, TextBlock State, Button Revert, TextBlock Sources);
 }
+
+/// Feature flag for the People library. While off, the People library is not used.
+public static class PeopleFeature
+{
+    /// <summary>
+    /// This is constant false, so code gated on it never runs.
+    /// </summary>
+    public static bool Enabled => false;
+
+    internal static PeopleLibrary DefaultLibrary() =>
+        new(Path.Combine(Obvitia.Session.UserFolders.LocalObvitia, "people"));
+}
