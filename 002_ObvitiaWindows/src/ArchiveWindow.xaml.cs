@@ -225,11 +225,11 @@ public partial class ArchiveWindow : Window
             var outcome = await Summarize(entry, request);
             switch (outcome?.Kind)
             {
-                case ArchiveSummarizeOutcome.Result.Saved:
+                case ArchiveSummarizeOutcome.Result.Done:
                     // Reload and select the folder the archive was saved to.
                     await ReloadAsync(outcome!.Folder);
                     break;
-                case ArchiveSummarizeOutcome.Result.AlreadyExists:
+                case ArchiveSummarizeOutcome.Result.AlreadyArchived:
                     if (MessageBox.Show(
                             this,
                             Loc.T(Strings.ArchiveExistsBody),

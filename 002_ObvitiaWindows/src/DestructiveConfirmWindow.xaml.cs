@@ -42,10 +42,3 @@ public partial class DestructiveConfirmWindow : Window
         DialogResult = false;
     }
 }
-
-public sealed record DestructiveConfirm(
-    string Title,
-    string Message,
-    string ConfirmLabel,
-    string CancelLabel,
-    bool Destructive = true);

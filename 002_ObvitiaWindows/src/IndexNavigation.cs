@@ -75,3 +75,10 @@ public sealed class ArchiveVersionRow
 
     public override string ToString() => Label;
 }
+
+public sealed record DestructiveConfirm(
+    string Title,
+    string Message,
+    string ConfirmLabel,
+    string CancelLabel,
+    bool Destructive = true);

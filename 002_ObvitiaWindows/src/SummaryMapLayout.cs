@@ -33,7 +33,7 @@ public static class SummaryMapLayout
     public static SummaryTree.Node Root(string title, SummaryTree tree)
     {
         // The title node is built fresh on every call, so a collapsed set can never refer to it.
-        SummaryTree.Node root = new(title, SummaryTree.Kind.Topic);
+        SummaryTree.Node root = new(title, SummaryTree.Kind.Point);
         // The topic nodes are shared, not copied, so collapsed-set lookups keyed on tree nodes
         // still match.
         root.Children.AddRange(tree.Topics);

@@ -223,7 +223,7 @@ public sealed class SummaryMapPanel : Panel {
         // width.
         Run? glyph;
         switch (n.Kind) {
-            case SummaryTree.Kind.Decision:
+            case SummaryTree.Kind.Decided:
                 glyph = new Run("\uE73E") {
                     FontFamily = Icons,
                     FontSize = 11,

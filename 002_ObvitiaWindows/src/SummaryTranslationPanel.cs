@@ -106,7 +106,7 @@ public sealed class SummaryTranslationPanel : StackPanel {
             // A refusal is reported as such, not as an empty translation.
             MeetingSummaryTranslator.FailureKind.Refused => Loc.T(Strings.TranslationRefused),
             MeetingSummaryTranslator.FailureKind.Truncated => Loc.T(Strings.TranslationTruncated),
-            MeetingSummaryTranslator.FailureKind.Empty => Loc.T(Strings.TranslationNothing),
+            MeetingSummaryTranslator.FailureKind.EmptyText => Loc.T(Strings.TranslationNothing),
             _ => Loc.T(Strings.TranslationFailed),
         };
 
