@@ -99,4 +99,18 @@ public class ProgramStateTests
         Assert.Equal("Hi", new LineView("Hi", " ", "1", null, false).CopyText);
         Assert.Equal(new OwnSubtitlesDesktop(false, true, false), OwnSubtitlesDesktop.For(false, true));
     }
+
+    [Fact]
+    public void Floating_pane_axis_and_capture_policy()
+    {
+        Assert.Equal(LayoutAxis.Vertical, LayoutAxisExtensions.FromWire(LayoutAxis.Vertical.Wire()));
+        Assert.Equal(LayoutAxis.Horizontal, LayoutAxisExtensions.FromWire(LayoutAxis.Horizontal.Wire()));
+        Assert.Equal(LayoutAxis.Vertical, LayoutAxisExtensions.FromWire(" VERTICAL "));
+        Assert.Equal(LayoutAxis.Horizontal, LayoutAxisExtensions.FromWire(null));
+        Assert.Equal(LayoutAxis.Horizontal, LayoutAxisExtensions.FromWire("diagonal"));
+        // What FloatingPaneWindow.ApplyPolicy applies: excluded from capture only while recording.
+        Assert.True(WindowPolicy.For(excludeFromCapturePreference: true, alwaysOnTopPreference: false, inMeeting: true).ExcludeFromCapture);
+        Assert.False(WindowPolicy.For(true, true, inMeeting: false).ExcludeFromCapture);
+        Assert.Equal(ScreenCaptureExclusion.DefaultValue, WindowPolicy.For(ScreenCaptureExclusion.DefaultValue, false, true).ExcludeFromCapture);
+    }
 }
