@@ -571,7 +571,7 @@ public partial class PersonWindow : Window
         if (ask is null) return;
         if (!ask(new DestructiveConfirm(Loc.T(Strings.PeopleDiscardTitle),
             Loc.T(Strings.PeopleDiscardMessage), Loc.T(Strings.PeopleDiscard), Loc.T(Strings.PeopleKeepEditing),
-            IsDestructive: true))) e.Cancel = true;
+            Destructive: true))) e.Cancel = true;
     }
 
     // -- errors ---------------------------------------------------------------

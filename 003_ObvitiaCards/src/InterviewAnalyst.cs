@@ -105,6 +105,41 @@ public static class InterviewAnalyst
 
     public static AnalystProfile Parse(string responseJson)
     {
+        var cleaned = CompletionContent(responseJson);
+
+        AnalystProfile? profile;
+        try
+        {
+            profile = System.Text.Json.JsonSerializer.Deserialize<AnalystProfile>(cleaned);
+        }
+        catch (System.Text.Json.JsonException je)
+        {
+            // The path is shortened for the message, e.g. "$.skills[2]" becomes "skills[2]",
+            // and a bare "$" becomes empty, which gives the generic message.
+            var path = je.Path?.Replace("$.", "").Replace("$", "") ?? "";
+            throw new AnalystException(FailureKind.MalformedResponse,
+                path.Length > 0 ? ($"字段 " + path + " 形状不对") : "结果 JSON 形状不对");
+        }
+        if (profile is null)
+            throw new AnalystException(FailureKind.MalformedResponse, "结果解析成 null");
+        // Nulls are normalized first, so the background check below sees normalized values.
+        profile.NormalizeNulls();
+
+        if (string.IsNullOrWhiteSpace(profile.BackgroundMerged))
+            throw new AnalystException(FailureKind.MalformedResponse,
+                "background 为空 —— 形状合法但没有可用正文");
+
+        // Only the bounded copy is returned to callers.
+        return ProfileBounds.Bounded(profile);
+    }
+
+    /// <summary>
+    /// The answer text of a chat completion, checked as every analysis needs it: upstream error,
+    /// missing choices, refused or truncated output and empty content each fail with their kind.
+    /// A markdown code fence around the answer is stripped.
+    /// </summary>
+    internal static string CompletionContent(string responseJson)
+    {
         System.Text.Json.JsonDocument doc;
         try
         {
@@ -160,32 +195,7 @@ public static class InterviewAnalyst
                     "先确认这次请求的最大 token 键名与上游对得上，再考虑调预算或关 reasoning");
             // Models sometimes wrap JSON in a markdown code fence despite json_object mode. It is
             // stripped before deserializing.
-            var cleaned = ProfileImport.StripCodeFence(text);
-
-            AnalystProfile? profile;
-            try
-            {
-                profile = System.Text.Json.JsonSerializer.Deserialize<AnalystProfile>(cleaned);
-            }
-            catch (System.Text.Json.JsonException je)
-            {
-                // The path is shortened for the message, e.g. "$.skills[2]" becomes "skills[2]",
-                // and a bare "$" becomes empty, which gives the generic message.
-                var path = je.Path?.Replace("$.", "").Replace("$", "") ?? "";
-                throw new AnalystException(FailureKind.MalformedResponse,
-                    path.Length > 0 ? ($"字段 " + path + " 形状不对") : "结果 JSON 形状不对");
-            }
-            if (profile is null)
-                throw new AnalystException(FailureKind.MalformedResponse, "结果解析成 null");
-            // Nulls are normalized first, so the background check below sees normalized values.
-            profile.NormalizeNulls();
-
-            if (string.IsNullOrWhiteSpace(profile.BackgroundMerged))
-                throw new AnalystException(FailureKind.MalformedResponse,
-                    "background 为空 —— 形状合法但没有可用正文");
-
-            // Only the bounded copy is returned to callers.
-            return ProfileBounds.Bounded(profile);
+            return ProfileImport.StripCodeFence(text);
         }
     }
 
