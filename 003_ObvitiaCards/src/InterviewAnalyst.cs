@@ -224,7 +224,16 @@ public static class InterviewAnalyst
         // Built before the consent check, so empty input and a missing model are reported ahead of
         // consent.
         var body = RequestBody(cv, jd, chatUpstream, selectedModel, memory, workspaceContext);
+        return Parse(await SendWithConsentAsync(body, send, consentGiven, ct));
+    }
 
+    /// <summary>
+    /// Sends one analysis request behind the consent gate and maps every failure to a FailureKind;
+    /// only the caller's cancellation passes through.
+    /// </summary>
+    internal static async Task<string> SendWithConsentAsync(
+        string body, RelayChatSend send, Func<bool> consentGiven, CancellationToken ct)
+    {
         // Consent is checked both before sending and after the response arrives. If it is revoked
         // mid-flight, the response is discarded unparsed.
         if (!consentGiven())
@@ -253,6 +262,6 @@ public static class InterviewAnalyst
         if (!consentGiven())
             throw new AnalystException(FailureKind.ConsentNotGranted, "响应到达时同意已撤回，结果不采用");
 
-        return Parse(responseJson);
+        return responseJson;
     }
 }

@@ -137,25 +137,7 @@ public static class CounterpartAnalyst
         Func<long> nowMillis, CancellationToken ct = default)
     {
         var body = RequestBody(callType, material, language, me, chatUpstream, selectedModel);
-        if (!consentGiven()) throw new AnalystException(FailureKind.ConsentNotGranted, "发送前未取得云处理同意");
-        string response;
-        try
-        {
-            response = await send(body, ct);
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
-        {
-            throw;
-        }
-        catch (RelayException re)
-        {
-            throw new AnalystException(FailureKind.TransportFailed, $"relay {(int)re.StatusCode} {re.Code}");
-        }
-        catch (Exception ex)
-        {
-            throw new AnalystException(FailureKind.TransportFailed, ex.GetType().Name);
-        }
-        if (!consentGiven()) throw new AnalystException(FailureKind.ConsentNotGranted, "响应到达时同意已撤回，结果不采用");
+        var response = await SendWithConsentAsync(body, send, consentGiven, ct);
         return Parse(response, callType, nowMillis());
     }
 

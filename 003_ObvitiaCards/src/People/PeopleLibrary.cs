@@ -7,11 +7,12 @@ namespace Obvitia.Cards;
 /// <summary>A person in the library, and whether their profile goes into the prompt cards.</summary>
 public sealed record PersonRecord(CounterpartProfile Profile, bool IncludeInCards = true)
 {
+    /// <summary>The person's name, normalized; empty when none was given.</summary>
     [JsonIgnore]
-    public string DisplayName =>
-        (Profile.Header.Name?.Effective as CounterpartValue.Text)?.Value is { } name && CounterpartRenderer.Normalized(name).Length > 0
-            ? CounterpartRenderer.Normalized(name)
-            : "未命名";
+    public string Name => CounterpartRenderer.Normalized((Profile.Header.Name?.Effective as CounterpartValue.Text)?.Value ?? "");
+
+    [JsonIgnore]
+    public string DisplayName => Name.Length > 0 ? Name : "未命名";
 }
 
 public enum PeopleFailure { NameMissing, NameTooLong, MaterialTooLong, Unreadable }
@@ -52,7 +53,7 @@ public sealed class PeopleLibrary(string folder)
     /// <summary>Checks the name and the material, then writes. IO errors reach the caller.</summary>
     public void Save(PersonRecord record)
     {
-        var name = CounterpartRenderer.Normalized((record.Profile.Header.Name?.Effective as CounterpartValue.Text)?.Value ?? "");
+        var name = record.Name;
         if (name.Length == 0) throw new PeopleLibraryException(PeopleFailure.NameMissing, "the person has no name");
         if (CodePoints(name) > MaxNameCharacters) throw new PeopleLibraryException(PeopleFailure.NameTooLong, "the name is too long");
         if (MaterialCharacters(record.Profile.Sources) > MaxMaterialCharacters)
