@@ -99,15 +99,7 @@ public partial class MainWindow : Window
             // The pickers are populated before prefs are restored. The Tag match below also runs
             // OnScenarioChanged, which saves nothing until _uiReady is true.
             PopulateLanguageBoxes();
-            try
-            {
-                var prefs = MeetingPrefs.Load();
-                // SelectedItem, not SelectedValue: the items are ComboBoxItems matched by their Tag.
-                foreach (ComboBoxItem item in ScenarioBox.Items)
-                    if (item.Tag as string == PromptScenarioText.Wire(prefs.ScenarioValue)) { ScenarioBox.SelectedItem = item; break; }
-                // The event args are null; the handler only reads ScenarioBox.
-                OnScenarioChanged(ScenarioBox, null);        // refresh hint + button text to match
-            }
+            try { RestoreScenario(); }
             finally { _uiReady = true; }    // `_uiReady` gates MeetingPrefs.Save()
             ProfileStatus.Text = ProfileStore.SummaryLine();
             _ = ProbeInviteAsync();
@@ -360,9 +352,20 @@ public partial class MainWindow : Window
         RebuildSingleMicRows(_lastTranscript);
     }
 
+    /// Selects the ScenarioBox item of the stored scenario: at start and after a main-use change.
+    private void RestoreScenario()
+    {
+        var prefs = MeetingPrefs.Load();
+        // SelectedItem, not SelectedValue: the items are ComboBoxItems matched by their Tag.
+        foreach (ComboBoxItem item in ScenarioBox.Items)
+            if (item.Tag as string == PromptScenarioText.Wire(prefs.ScenarioValue)) { ScenarioBox.SelectedItem = item; break; }
+        // The event args are null; the handler only reads ScenarioBox.
+        OnScenarioChanged(ScenarioBox, null);        // refresh hint + button text to match
+    }
+
     private void OnOpenSettings(object sender, RoutedEventArgs e)
     {
-        new SettingsWindow(_layout, ApplyLayout) { Owner = this }.ShowDialog();
+        new SettingsWindow(_layout, ApplyLayout, RestoreScenario) { Owner = this }.ShowDialog();
         // 邀请码在这个弹窗里输完后，别让启动横幅干等下一次会话事件。
         EvaluateReadiness();
     }

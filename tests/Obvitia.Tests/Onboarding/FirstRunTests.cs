@@ -147,4 +147,19 @@ public class FirstRunTests
         Assert.Equal(("sales", PromptScenario.Sales, "interview,sales;default=sales"), (prefs.MainUse, prefs.ScenarioValue, prefs.CallTypes));
         Assert.Equal(Use.Sales, FirstRunHost.MainUse);
     }
+
+    [Fact]
+    public void Every_main_use_leaves_the_scenario_picker_on_an_item()
+    {
+        using var xaml = typeof(FirstRunTests).Assembly.GetManifestResourceStream("MainWindow.xaml")!;
+        var tags = System.Xml.Linq.XDocument.Load(xaml).Descendants()
+            .Single(e => (string?)e.Attributes().SingleOrDefault(a => a.Name.LocalName == "Name") == "ScenarioBox")
+            .Elements().Select(e => (string?)e.Attribute("Tag")).ToList();
+        foreach (var use in MainUseRow.Options(FirstRunHost.OrgPolicy.AllowedCallTypes))
+        {
+            Obvitia.Tests.Session.SettingsAndConsentTests.TempRoot();
+            Assert.True(FirstRunHost.ChooseMainUse(use));
+            Assert.Contains(PromptScenarioText.Wire(MeetingPrefs.Load().ScenarioValue), tags);
+        }
+    }
 }
