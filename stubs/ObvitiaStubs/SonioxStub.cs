@@ -2,7 +2,9 @@
 // the config text frame, checks the api_key against the keys RelayStub minted, then reads s16le
 // 16 kHz mono audio and reports what it hears: each voiced stretch (by level) gives non-final
 // tokens while it lasts and, once it ends, a final token with its timing followed by "<end>".
-// The token text names the stretch's length and level, never a fixed sentence.
+// The token text names the stretch's length and level, never a fixed sentence. With diarization
+// on, each stretch's speaker comes from its pitch: zero crossings of the low-passed voiced audio,
+// halved, estimate the pitch, and a stretch below 165 Hz is speaker "1", one above it "2".
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -18,6 +20,10 @@ public static class SonioxStub
     private const int EndpointMs = 400;
     /// <summary>How often a stretch in progress is reported as non-final.</summary>
     private const int DraftEveryMs = 200;
+    /// <summary>Pitch that parts the lower voice ("1") from the higher one ("2").</summary>
+    private const double SplitHz = 165;
+    /// <summary>One-pole low-pass at about 500 Hz, so crossings follow the pitch, not the formants.</summary>
+    private static readonly double LowPass = 1 - Math.Exp(-2 * Math.PI * 500 / SampleRate);
 
     public static async Task AcceptAsync(HttpContext ctx, RelayStub relay)
     {
@@ -56,14 +62,15 @@ public static class SonioxStub
     /// <summary>Level tracking for one stream; times are on the audio clock.</summary>
     private sealed class Stream(JsonNode config)
     {
-        private readonly string? _speaker = config["enable_speaker_diarization"]?.GetValue<bool>() == true ? "1" : null;
+        private readonly bool _diarize = config["enable_speaker_diarization"]?.GetValue<bool>() == true;
         private readonly string? _translateTo = config["translation"]?["target_language"]?.GetValue<string>()
             ?? config["translation"]?["language_b"]?.GetValue<string>();
         private readonly List<byte> _pending = [];
         private long _samples;
         private long? _voiceStartMs;
         private long _lastVoiceMs, _lastDraftMs;
-        private double _peak;
+        private double _peak, _filtered;
+        private long _crossings, _voicedSamples;
 
         private long NowMs => _samples * 1000 / SampleRate;
 
@@ -74,11 +81,15 @@ public static class SonioxStub
             while (_pending.Count >= windowBytes)
             {
                 double sum = 0, peak = 0;
+                var crossings = 0;
                 for (var i = 0; i < windowBytes; i += 2)
                 {
                     var s = (short)(_pending[i] | _pending[i + 1] << 8) / 32768.0;
                     sum += s * s;
                     peak = Math.Max(peak, Math.Abs(s));
+                    var before = _filtered;
+                    _filtered += LowPass * (s - _filtered);
+                    if (before < 0 != _filtered < 0) crossings++;
                 }
                 _pending.RemoveRange(0, windowBytes);
                 _samples += windowBytes / 2;
@@ -87,6 +98,8 @@ public static class SonioxStub
                     _voiceStartMs ??= NowMs - WindowMs;
                     _lastVoiceMs = NowMs;
                     _peak = Math.Max(_peak, peak);
+                    _crossings += crossings;
+                    _voicedSamples += windowBytes / 2;
                     if (NowMs - _lastDraftMs >= DraftEveryMs)
                     {
                         _lastDraftMs = NowMs;
@@ -116,6 +129,7 @@ public static class SonioxStub
             }
             _voiceStartMs = null;
             _peak = 0;
+            _crossings = _voicedSamples = 0;
         }
 
         private string Describe(long fromMs, long toMs) =>
@@ -124,7 +138,7 @@ public static class SonioxStub
         private JsonObject Token(string text, bool isFinal)
         {
             var token = new JsonObject { ["text"] = text, ["is_final"] = isFinal, ["confidence"] = 0.9 };
-            if (_speaker is not null) token["speaker"] = _speaker;
+            if (_diarize) token["speaker"] = _crossings * SampleRate / 2.0 / _voicedSamples < SplitHz ? "1" : "2";
             return token;
         }
 

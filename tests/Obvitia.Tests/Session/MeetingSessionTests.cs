@@ -54,6 +54,23 @@ public class MeetingSessionTests(StubsFixture stubs) : IClassFixture<StubsFixtur
     }
 
     [Fact]
+    public async Task A_single_mic_meeting_tells_a_low_voice_from_a_high_one_and_calibrates_the_low_one_as_me()
+    {
+        static float[] Quiet(double seconds) => new float[(int)(48000 * seconds)];
+        float[] Low() => [.. Wav.Tone(120, 0.7, 0.5f), .. Quiet(0.45)];
+        Fake(Wav.Write([.. Quiet(1.1), .. Low(), .. Low(), .. Low(), .. Wav.Tone(300, 0.5, 0.5f), .. Quiet(0.5)], 48000, 1, asFloat: true), null);
+        await using var session = Session();
+        await session.StartAsync(MeetingMode.FaceToFace, new SonioxTranslationMode.None(), diarization: true);
+        var lines = await WaitFor(session, l => l.Count >= 4);
+
+        var attribution = new SpeakerAttribution(true, new SpeakerCalibration());
+        foreach (var line in lines) attribution.Calibration.Ingest(line.Speaker, line.Text.Length, line.StartMs ?? 0);
+        Assert.Equal(SpeakerCalibration.ProgressState.Ready, attribution.Calibration.Progress(lines[^1].StartMs ?? 0, 2000));
+        Assert.Equal("1", attribution.Calibration.Finish().Speaker);
+        Assert.Equal([false, false, false, true], lines.Select(l => attribution.IsRemote(false, l.Speaker!)));
+    }
+
+    [Fact]
     public async Task Refused_consent_opens_nothing_and_a_later_start_may_retry()
     {
         Fake(Speech(0.3), null);

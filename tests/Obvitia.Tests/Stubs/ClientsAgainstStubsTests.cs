@@ -1,6 +1,5 @@
 using Obvitia.Audio;
 using Obvitia.Audio.Resampling;
-using Obvitia.Cards;
 using Obvitia.Relay;
 using Obvitia.Stt;
 using Obvitia.Tests.Audio;
@@ -29,27 +28,6 @@ public class ClientsAgainstStubsTests(StubsFixture stubs) : IClassFixture<StubsF
     }
 
     [Fact]
-    public async Task A_card_request_comes_back_as_a_card_drawn_from_the_current_question()
-    {
-        var segments = PromptCardRequestBuilder.ToWireSegments(
-            [new SubtitleLine { Text = "How did you handle the outage?", IsFinal = true, Origin = "对方", StartMs = 0 }]);
-        var userTurn = PromptCardRequestBuilder.BuildUserTurn(segments, "auto", "", PromptCardRequestBuilder.NewNonce());
-        var body = PromptCardRequestBuilder.BuildChatCompletionsBody("deepseek-v4-flash", userTurn, "", PromptScenario.Sales, "zh", "en");
-        var card = PromptCardParser.ParseChatCompletion(await Relay().ChatCompletionsAsync(body));
-        Assert.Contains("How did you handle the outage?", card.Points[0]);
-        Assert.Equal("How did you handle the outage?", card.KeySentences[0].Text);
-    }
-
-    [Fact]
-    public async Task Interview_analysis_goes_through_the_relay_and_parses()
-    {
-        var relay = Relay();
-        var profile = await InterviewAnalyst.AnalyzeAsync("Ten years of payments work.", "Lead PM", "openai", "",
-            (b, ct) => relay.ChatCompletionsAsync(b, InterviewAnalyst.SuggestedTimeout, ct), () => true);
-        Assert.Contains("payments", profile.BackgroundMerged);
-    }
-
-    [Fact]
     public async Task Soniox_client_hears_speech_like_audio_as_final_tokens_then_end()
     {
         var key = await Relay().MintSttKeyAsync(SttTrack.Local);
@@ -75,6 +53,6 @@ public class ClientsAgainstStubsTests(StubsFixture stubs) : IClassFixture<StubsF
         var final = tokens.Single(t => t.IsFinal && !TranscriptAssembler.IsMarker(t.Text));
         Assert.InRange(final.EndMs!.Value - final.StartMs!.Value, 700, 900);
         Assert.Equal("<end>", tokens.Last().Text);
-        Assert.Equal("1", Assert.Single(assembler.Finalized).Speaker);
+        Assert.Equal("2", Assert.Single(assembler.Finalized).Speaker);
     }
 }

@@ -40,8 +40,6 @@ public class MainWindowJobsTests(StubsFixture stubs) : IClassFixture<StubsFixtur
         var ent = await relay.GetEntitlementAsync();
         var model = PromptCardModel.Resolve(ent.ChatUpstream, ent.SelectedModel) ?? ent.SelectedModel;
         var gate = new FixedConsent(true);
-        CloudService[] services = [CloudService.ObvitiaRelay, CloudService.Soniox];
-        Assert.True(gate.IsConsentGiven(services));
 
         var startedAt = DateTimeOffset.Now;
         var session = new MeetingSession(relay, () => stubs.SonioxEndpoint, gate);

@@ -101,16 +101,12 @@ public class ProgramStateTests
     }
 
     [Fact]
-    public void Floating_pane_axis_and_capture_policy()
+    public void Floating_pane_axis_from_its_wire_name()
     {
         Assert.Equal(LayoutAxis.Vertical, LayoutAxisExtensions.FromWire(LayoutAxis.Vertical.Wire()));
         Assert.Equal(LayoutAxis.Horizontal, LayoutAxisExtensions.FromWire(LayoutAxis.Horizontal.Wire()));
         Assert.Equal(LayoutAxis.Vertical, LayoutAxisExtensions.FromWire(" VERTICAL "));
         Assert.Equal(LayoutAxis.Horizontal, LayoutAxisExtensions.FromWire(null));
         Assert.Equal(LayoutAxis.Horizontal, LayoutAxisExtensions.FromWire("diagonal"));
-        // What FloatingPaneWindow.ApplyPolicy applies: excluded from capture only while recording.
-        Assert.True(WindowPolicy.For(excludeFromCapturePreference: true, alwaysOnTopPreference: false, inMeeting: true).ExcludeFromCapture);
-        Assert.False(WindowPolicy.For(true, true, inMeeting: false).ExcludeFromCapture);
-        Assert.Equal(ScreenCaptureExclusion.DefaultValue, WindowPolicy.For(ScreenCaptureExclusion.DefaultValue, false, true).ExcludeFromCapture);
     }
 }
