@@ -188,10 +188,10 @@ public sealed class RelayEndpointProber : IDisposable
             // hard failure so the endpoint drops to the unhealthy tail.
             return ProbeResult.Timeout(sw.ElapsedMilliseconds);
         }
-        catch (Exception)
+        catch (Exception) when (!outer.IsCancellationRequested)
         {
             // Network, TLS and DNS errors all land here; the endpoint is not timed out but has no
-            // status, so it ranks unhealthy.
+            // status, so it ranks unhealthy. A caller's cancellation is not caught.
             return ProbeResult.Failed(sw.ElapsedMilliseconds);
         }
     }

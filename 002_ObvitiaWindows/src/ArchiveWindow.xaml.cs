@@ -251,12 +251,12 @@ public partial class ArchiveWindow : Window
                     }
 
                     break;
-                // Covers every kind other than Saved and AlreadyExists. The outcome's own message
-                // is shown when it has one.
+                // Covers every kind other than Done and AlreadyArchived, and a null outcome. The
+                // outcome's own message is shown when it has one.
                 default:
                     MessageBox.Show(
                         this,
-                        outcome!.Message ?? Loc.T(Strings.SummarizeFailed),
+                        outcome?.Message ?? Loc.T(Strings.SummarizeFailed),
                         Loc.T(Strings.SummarizeAndArchive),
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);

@@ -163,8 +163,11 @@ public static class FirstRunHost
     const string ConsentStore =
         @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone";
 
-    internal static string? ValueAt(RegistryKey hive, string path) =>
-        hive.OpenSubKey(path)?.GetValue("Value") as string;
+    internal static string? ValueAt(RegistryKey hive, string path)
+    {
+        using var key = hive.OpenSubKey(path);
+        return key?.GetValue("Value") as string;
+    }
 
     public static void OpenMicrophoneSettings() =>
         Process.Start(new ProcessStartInfo("ms-settings:privacy-microphone") { UseShellExecute = true });

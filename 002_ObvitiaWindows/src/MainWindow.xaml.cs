@@ -515,6 +515,7 @@ public partial class MainWindow : Window
             _historyAppendCount = 0;
             _cardRecords.Clear();
             _transcriptSaved = false;
+            _lastTranscript = Array.Empty<SubtitleLine>();
             _scenario = PromptScenarioText.FromWire((ScenarioBox.SelectedItem as ComboBoxItem)?.Tag as string);
             _trigger.Reset();
             _cardFedCount = 0;
@@ -1146,9 +1147,10 @@ public partial class MainWindow : Window
         // Disposal and saving also run when the window closes mid-meeting. SaveTranscript's saved
         // flag prevents writing a second file after an earlier stop.
         base.OnClosed(e);
+        // An abrupt close still saves the transcript, without a dialog. It is saved before the
+        // await below, since shutdown can go on while the disposal is awaited.
+        SaveTranscript(showDialog: false);
         try { if (_session is not null) { await _session.DisposeAsync(); _session = null; } }
         catch { /* closing: in-memory work only */ }
-        // An abrupt close still saves the transcript, without a dialog.
-        SaveTranscript(showDialog: false);
     }
 }

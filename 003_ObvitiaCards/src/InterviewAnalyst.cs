@@ -12,7 +12,7 @@ public static class InterviewAnalyst
     /// <summary>一次请求，没有重试。</summary>
     public static readonly TimeSpan SuggestedTimeout = TimeSpan.FromSeconds(180);
 
-    public sealed class AnalystException(FailureKind kind, string technicalDetail) : Exception
+    public sealed class AnalystException(FailureKind kind, string technicalDetail) : Exception(technicalDetail)
     {
         public FailureKind Kind { get; } = kind;
     }

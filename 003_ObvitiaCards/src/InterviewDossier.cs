@@ -142,8 +142,9 @@ public static class InterviewDossier
         }
         // The cut also makes room for the notice itself. Example: body 14900 and tail 300 give
         // overflow 200. The 25-grapheme notice raises it to 225, and 14675 + 25 + 300 = 15000.
+        // The notice is measured with the number it will carry, which can have one digit more.
         int overflow = G(body) + G(tail) - 15000;
-        overflow += G(Notice(overflow));
+        overflow += G(Notice(overflow + G(Notice(overflow))));
         // When the tail alone exceeds the budget, the whole body is cut and the tail is kept in
         // full.
         overflow = Math.Min(overflow, G(body));

@@ -101,9 +101,8 @@ public static class TranscriptExporter
                 : null;
             @out.Add("        回答：" + (reply ?? EmptyPlaceholder));
         }
-        // Cards with a start time that no remote turn covered are dropped here; only cards with no
-        // start time at all are listed as unaligned.
-        var unaligned = cards.Where(c => c.QuestionStartMs == null && !used.Contains(c)).ToList();
+        // Cards that no remote turn took, with or without a start time, are listed as unaligned.
+        var unaligned = cards.Where(c => !used.Contains(c)).ToList();
         if (unaligned.Count > 0)
         {
             @out.Add("");

@@ -60,7 +60,7 @@ public sealed class TranscriptAssembler
             // translation of the line in progress, or of the last finished line.
             if (TranslationRouting.Route(token.TranslationStatus) == TranslationRoute.Translation)
             {
-                AttachTranslation(token);
+                AttachTranslation(token, pending);
                 continue;
             }
 
@@ -102,11 +102,17 @@ public sealed class TranscriptAssembler
             : null;
     }
 
-    void AttachTranslation(SonioxToken token)
+    void AttachTranslation(SonioxToken token, List<SonioxToken> pending)
     {
-        // While a line is in progress the text waits in _pendingTranslation and is added to the
-        // line when it is flushed.
-        if (_committed.Count > 0 || _draft.Count > 0)
+        // Non-final translation text is sent again with every message until it is final, so only
+        // final text is kept.
+        if (!token.IsFinal)
+        {
+            return;
+        }
+        // While a line is in progress (this message's draft included) the text waits in
+        // _pendingTranslation and is added to the line when it is flushed.
+        if (_committed.Count > 0 || _draft.Count > 0 || pending.Count > 0)
         {
             _pendingTranslation.Append(token.Text);
             return;

@@ -122,9 +122,9 @@ public static partial class MeetingSummaryTranslator
         {
             throw new TranslationException(FailureKind.MalformedResponse, ex.Message);
         }
-        // A payload with no "translation" field keeps the "" default and is rejected below as
-        // empty.
-        var translation = payload?.Translation.Trim();
+        // A payload with no "translation" field keeps the "" default, and a null one stays null;
+        // both are rejected below as empty.
+        var translation = payload?.Translation?.Trim();
         if (string.IsNullOrWhiteSpace(translation))
         {
             throw new TranslationException(FailureKind.MalformedResponse, "translation 为空");

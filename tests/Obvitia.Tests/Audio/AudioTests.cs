@@ -85,7 +85,7 @@ public class AudioTests
         var capture = new WavFileCapture(Wav.Write(new float[480], 48000, 1, false));
         capture.Start();
         var read = Task.Run(async () => { var n = 0; await foreach (var _ in capture.ReadFramesAsync()) n++; return n; });
-        await Task.Delay(100);
+        SpinWait.SpinUntil(() => capture.DeviceFrames > 0, 5000);
         capture.Dispose();
         Assert.True(await read.WaitAsync(TimeSpan.FromSeconds(2)) > 0);
     }

@@ -43,7 +43,8 @@ public class ProfileTests
         Assert.Contains("<analyst_memory-N>\nmem\n</analyst_memory-N>", user);
         Assert.Contains($"<job_description-N>\n{AnalystRequestShape.Shared.UserTurn.MissingPlaceholder}\n</job_description-N>", user);
         Assert.EndsWith("<cv-N>\nmy cv\n</cv-N>", user);
-        Assert.Equal(FailureKind.EmptyInput, Assert.Throws<AnalystException>(() => RequestBody(" ", "", "openai", "m")).Kind);
+        var empty = Assert.Throws<AnalystException>(() => RequestBody(" ", "", "openai", "m"));
+        Assert.Equal((FailureKind.EmptyInput, "CV 与 JD 都是空的"), (empty.Kind, empty.Message));
         Assert.Equal(FailureKind.NoUsableModel, Assert.Throws<AnalystException>(() => RequestBody("cv", "", "other", " ")).Kind);
     }
 

@@ -86,5 +86,9 @@ public class SettingsAndConsentTests
         Assert.Contains("[00:01] 问：Why us?", withCards);
         Assert.Contains("回答：Because of the team.", withCards);
         Assert.Contains("Our team ships.", withCards);
+        var offTurn = TranscriptExporter.Text(lines, start, MeetingMode.OnlineMeeting,
+            [new TranscriptExporter.CardRecord(5000, [("Said during my answer.", "")], [])]);
+        Assert.Contains("未能对齐", offTurn);
+        Assert.Contains("提示：Said during my answer.", offTurn);
     }
 }

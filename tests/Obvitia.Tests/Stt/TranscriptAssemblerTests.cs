@@ -53,6 +53,11 @@ public class TranscriptAssemblerTests
         Assert.Equal(("你好", "Hello"), (a.Finalized[0].Text, a.Finalized[0].Translation));
         a.Process(M(T("!", status: "translation")));
         Assert.Equal("Hello!", a.Finalized[0].Translation);
+        a.Process(M(T("再", final: false), T("Again", status: "translation")));
+        a.Process(M(T("再见", final: false), T(" bye", final: false, status: "translation")));
+        a.Process(M(T("再见", final: false), T(" bye", final: false, status: "translation")));
+        a.Process(M(T("再见")));
+        Assert.Equal([("你好", "Hello!"), ("再见", "Again")], a.Finalized.Select(l => (l.Text, l.Translation!)));
         var empty = new TranscriptAssembler();
         empty.Process(M(T("x", status: "translation")));
         Assert.Empty(empty.Finalized);
