@@ -7,7 +7,7 @@ namespace Obvitia.Stt;
 /// WebSocket.
 /// </summary>
 /// <remarks>
-/// <see cref="SonioxClient"/> is the only production implementation. Counters
+/// <see cref="SonioxStreamClient"/> is the only production implementation. Counters
 /// live here because the stream is their sole writer and the session reads them
 /// for the watchdog.
 /// </remarks>

@@ -7,8 +7,8 @@ namespace Obvitia.Stt;
 /// type one. Local voice is one of the only reliable, zero-configuration handles there is: the
 /// person who launched the app is physically at this machine, so whichever speaker accumulates
 /// the most time across the first few seconds is them. It is wrong when someone speaks first and
-/// speakers alternate — which is exactly why the spec ships an escape hatch (右键菜单「标记成我」,
-/// CAP-005 AC-8/9) instead of trying to be cleverer.
+/// speakers alternate — which is exactly why the spec ships an escape hatch (右键菜单「标记成我」)
+/// instead of trying to be cleverer.
 ///
 /// The sorting key is confidence-weighted duration, not raw duration. Room speaker-phone bleed
 /// has a very different acoustic profile from the local microphone, so those tokens carry lower
@@ -19,7 +19,7 @@ public sealed class SpeakerCalibration
 {
     public enum FailureReason
     {
-        /// <summary>Nobody spoke enough during the window (silence, or STT-002).</summary>
+        /// <summary>Nobody spoke enough during the window (silence).</summary>
         NotEnoughSpeech,
         /// <summary>
         /// One speaker reached MinWeight but held less than DominanceRatio of the active weight;
@@ -34,14 +34,14 @@ public sealed class SpeakerCalibration
     /// </summary>
     public enum ProgressState { Warmup, Collecting, Settling, Ready }
 
-    /// <summary>Ignore keyboard/mouse clicks before STT has had time to connect and flush (STT-005 AC-1).</summary>
+    /// <summary>Ignore keyboard/mouse clicks before STT has had time to connect and flush.</summary>
     public int WarmupMs { get; init; } = 1000;
 
-    /// <summary>Give-up point for the window (CAP-005 AC-3).</summary>
+    /// <summary>Give-up point for the window.</summary>
     public int DeadlineMs { get; init; } = 20_000;
 
     /// <summary>
-    /// Finish early once one speaker has clearly dominated (STT-005 first attempt).
+    /// Finish early once one speaker has clearly dominated.
     /// Checked only after this much time, because the early window is where bleed burst
     /// and a real speaker's first turn are hardest to tell apart.
     /// </summary>
@@ -88,7 +88,7 @@ public sealed class SpeakerCalibration
     /// </summary>
     public bool ManuallyAssigned => _manuallyAssigned;
 
-    /// <param name="speaker">May be null — speakerless tokens are how STT-013 shows up.</param>
+    /// <param name="speaker">May be null: speakerless tokens are ignored.</param>
     public void Ingest(string? speaker, int weight, long atMs)
     {
         // Empty speaker ids and non-positive weights are dropped, so a zero or negative weight can
@@ -217,7 +217,7 @@ public sealed class SpeakerCalibration
         _originMs = atMs;
     }
 
-    /// <summary>Escape hatch: any static local mic track can be wrong, so the user must be able to override it (CAP-005 AC-8/9).</summary>
+    /// <summary>Escape hatch: any static local mic track can be wrong, so the user must be able to override it.</summary>
     public void AssignSelf(string speaker)
     {
         // Manual assignment bypasses the weights entirely; Finish returns this speaker until it is
@@ -257,7 +257,7 @@ public sealed class SpeakerCalibration
         _manuallyAssigned = false;
     }
 
-    /// <summary>Null while undecided, matching CAP-005 AC-3 — the first couple of utterances are untrustworthy.</summary>
+    /// <summary>Null while undecided: the first couple of utterances are untrustworthy.</summary>
     public bool? IsRemote(string? speaker)
     {
         if (speaker is null)

@@ -7,7 +7,7 @@ namespace Obvitia.Stt;
 /// through a live stream — which proved unreliable.
 /// </summary>
 /// <remarks>
-/// Two findings of the 0.16.1 investigation drive this:
+/// Two findings drive this:
 /// <list type="bullet">
 /// <item>Sending holds the socket's write lock, so a slow send pins the next
 /// message past the timeout. Receipt is the honest signal; send-progress is not.</item>

@@ -94,9 +94,8 @@ public sealed class TranscriptAssembler
             FlushCommitted();
         }
 
-        // A draft must be rendered even when the same message also committed tokens (CAP-004
-        // AC-1 cares about what is *visible*, not about which side of this boundary the text is
-        // on).
+        // A draft must be rendered even when the same message also committed tokens (what
+        // matters is what is *visible*, not which side of this boundary the text is on).
         Draft = _draft.Count > 0 || _committed.Count > 0
             ? Build([.. _committed, .. _draft], _currentSpeaker, false)
             : null;
@@ -156,7 +155,7 @@ public sealed class TranscriptAssembler
         var text = new System.Text.StringBuilder();
         var translation = new System.Text.StringBuilder();
         // The tokens are this line's, so the start of its first original token IS the line's
-        // start — there is no separate field to carry (STT-014).
+        // start — there is no separate field to carry.
         int? start = null;
         foreach (var token in tokens)
         {
