@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Obvitia.Stt;
@@ -73,6 +72,6 @@ public sealed record SonioxSessionConfig(
             root["enable_language_identification"] = true;
         }
 
-        return root.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
+        return root.ToJsonString();
     }
 }
