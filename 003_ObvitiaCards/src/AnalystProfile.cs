@@ -213,20 +213,20 @@ public static class ProfileBounds
     }
 
     /// <summary>
-    /// Builds a new profile and leaves r untouched. It reads every list and string directly, so it
-    /// expects the non-null state NormalizeNulls leaves behind.
+    /// Builds a new profile and leaves the given one untouched. It reads every list and string directly,
+    /// so it expects the non-null state NormalizeNulls leaves behind.
     /// </summary>
-    public static AnalystProfile Bounded(AnalystProfile r) => new()
+    public static AnalystProfile Bounded(AnalystProfile profile) => new()
     {
-        MemoryNote = r.MemoryNote is null ? null : GraphemePrefix(r.MemoryNote, MaxBackgroundCharacters),
+        MemoryNote = profile.MemoryNote is null ? null : GraphemePrefix(profile.MemoryNote, MaxBackgroundCharacters),
         Person = new()
         {
-            Roles = Cap(r.Person.Roles, MaxListItems, MaxShortField),
-            Domains = Cap(r.Person.Domains, MaxListItems, MaxShortField),
-            Goals = Cap(r.Person.Goals, MaxListItems, MaxGoalCharacters),
-            AnswerStyle = GraphemePrefix(r.Person.AnswerStyle, MaxGoalCharacters),
-            Background = GraphemePrefix(r.Person.Background, MaxBackgroundCharacters),
-            Stories = r.Person.Stories.Take(MaxStories).Select(s => new AnalystProfile.Story
+            Roles = Cap(profile.Person.Roles, MaxListItems, MaxShortField),
+            Domains = Cap(profile.Person.Domains, MaxListItems, MaxShortField),
+            Goals = Cap(profile.Person.Goals, MaxListItems, MaxGoalCharacters),
+            AnswerStyle = GraphemePrefix(profile.Person.AnswerStyle, MaxGoalCharacters),
+            Background = GraphemePrefix(profile.Person.Background, MaxBackgroundCharacters),
+            Stories = profile.Person.Stories.Take(MaxStories).Select(s => new AnalystProfile.Story
             {
                 Title = GraphemePrefix(s.Title, MaxShortField),
                 Tags = Cap(s.Tags, MaxListItems, MaxShortField),
@@ -235,21 +235,21 @@ public static class ProfileBounds
                 Action = GraphemePrefix(s.Action, MaxStoryAction),
                 Result = GraphemePrefix(s.Result, MaxGoalCharacters),
             }).ToList(),
-            PreparedAnswers = BoundAnswers(r.Person.PreparedAnswers),
+            PreparedAnswers = BoundAnswers(profile.Person.PreparedAnswers),
         },
         Session = new()
         {
-            Goals = Cap(r.Session.Goals, MaxListItems, MaxGoalCharacters),
-            AnswerBias = GraphemePrefix(r.Session.AnswerBias, MaxGoalCharacters),
-            Positioning = GraphemePrefix(r.Session.Positioning, 1200),
-            Jd = GraphemePrefix(r.Session.Jd, 1200),
-            Gaps = r.Session.Gaps.Take(MaxListItems).Select(g => new AnalystProfile.Gap
+            Goals = Cap(profile.Session.Goals, MaxListItems, MaxGoalCharacters),
+            AnswerBias = GraphemePrefix(profile.Session.AnswerBias, MaxGoalCharacters),
+            Positioning = GraphemePrefix(profile.Session.Positioning, 1200),
+            Jd = GraphemePrefix(profile.Session.Jd, 1200),
+            Gaps = profile.Session.Gaps.Take(MaxListItems).Select(g => new AnalystProfile.Gap
             {
                 Requirement = GraphemePrefix(g.Requirement, MaxShortField),
                 HasStory = g.HasStory,
                 Hint = GraphemePrefix(g.Hint, MaxGoalCharacters),
             }).ToList(),
-            PreparedAnswers = BoundAnswers(r.Session.PreparedAnswers),
+            PreparedAnswers = BoundAnswers(profile.Session.PreparedAnswers),
         },
     };
 

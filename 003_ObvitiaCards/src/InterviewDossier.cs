@@ -20,25 +20,24 @@ public static class InterviewDossier
     }
 
     /// <summary>Grapheme count used for every budget check.</summary>
-    private static int G(string s) => ProfileBounds.GraphemeCount(s);
+    private static int GraphemeCount(string s) => ProfileBounds.GraphemeCount(s);
 
-    public static string ComposedPersona(AnalystProfile r)
+    public static string ComposedPersona(AnalystProfile profile)
     {
-        string merged = r.BackgroundMerged.Trim();
-        string @out = merged;
+        string persona = profile.BackgroundMerged.Trim();
 
         // Drop-only loops: a cell that does not fit is skipped, later ones may still fit.
-        int Remaining() => 15000 - G(@out);
+        int Remaining() => ProfileBounds.MaxBackgroundCharacters - GraphemeCount(persona);
 
         int storiesDropped = 0;
-        var rStories = r.Stories;
-        if (rStories.Count > 0)
+        var stories = profile.Stories;
+        if (stories.Count > 0)
         {
             string[] nums = { "①", "②", "③", "④", "⑤", "⑥", "⑦", "⑧", "⑨", "⑩" };
             string block = "";
-            for (int i = 0; i < rStories.Count; i++)
+            for (int i = 0; i < stories.Count; i++)
             {
-                var s = rStories[i];
+                var s = stories[i];
                 // Only the first ten stories get circled numbers; the rest get "·".
                 string n = i < nums.Length ? nums[i] : "·";
                 string cell = $"{n} {s.Title} |标签: {string.Join(",", s.Tags)}| " +
@@ -46,8 +45,8 @@ public static class InterviewDossier
                 string candidate = block.Length == 0 ? cell : $"{block} ‖ {cell}";
                 // The story is kept when the 36-grapheme header, the whole candidate block and 120
                 // more fit. Example: with 1000 remaining, the candidate may reach 844.
-                if (G(" 【STORY_BANK】按问题类型匹配标签选用，不要每次都用同一个: ") +
-                    G(candidate) + 120 <= Remaining())
+                if (GraphemeCount(" 【STORY_BANK】按问题类型匹配标签选用，不要每次都用同一个: ") +
+                    GraphemeCount(candidate) + 120 <= Remaining())
                 {
                     block = candidate;
                 }
@@ -55,22 +54,22 @@ public static class InterviewDossier
             }
             if (block.Length > 0)
             {
-                @out = @out + " 【STORY_BANK】按问题类型匹配标签选用，不要每次都用同一个: " + block;
+                persona = persona + " 【STORY_BANK】按问题类型匹配标签选用，不要每次都用同一个: " + block;
             }
         }
 
         int prepDropped = 0;
-        var rPrepared = r.PreparedMerged;
-        if (rPrepared.Count > 0)
+        var prepared = profile.PreparedMerged;
+        if (prepared.Count > 0)
         {
             string block = "";
-            foreach (var p in rPrepared)
+            foreach (var p in prepared)
             {
                 string cell = "· " + p.Topic + ": " + p.Answer;
                 string candidate = block.Length == 0 ? cell : $"{block} ‖ {cell}";
                 // Same rule as the story bank, with a margin of 60.
-                if (G(" 【PREPARED_ANSWERS】敏感/背景类问题一律引用这里的说法，不要现场生成: ") +
-                    G(candidate) + 60 <= Remaining())
+                if (GraphemeCount(" 【PREPARED_ANSWERS】敏感/背景类问题一律引用这里的说法，不要现场生成: ") +
+                    GraphemeCount(candidate) + 60 <= Remaining())
                 {
                     block = candidate;
                 }
@@ -78,15 +77,15 @@ public static class InterviewDossier
             }
             if (block.Length > 0)
             {
-                @out = @out + " 【PREPARED_ANSWERS】敏感/背景类问题一律引用这里的说法，不要现场生成: " + block;
+                persona = persona + " 【PREPARED_ANSWERS】敏感/背景类问题一律引用这里的说法，不要现场生成: " + block;
             }
         }
 
-        var missing = MissingTags(rStories);
+        var missing = MissingTags(stories);
         // The gap note is added only when at least 80 graphemes of the budget remain.
-        if (missing.Count > 0 && G(@out) + 80 <= 15000)
+        if (missing.Count > 0 && GraphemeCount(persona) + 80 <= ProfileBounds.MaxBackgroundCharacters)
         {
-            @out = @out + " 【故事缺口】以下类别没有现成故事: " +
+            persona = persona + " 【故事缺口】以下类别没有现成故事: " +
                 string.Join("、", missing) +
                 "。被问到这几类时不要硬套其它故事，据实简短作答并转向有素材的角度。";
         }
@@ -95,11 +94,11 @@ public static class InterviewDossier
         // DossierBody clips it.
         if (storiesDropped > 0 || prepDropped > 0)
         {
-            @out = @out +
+            persona = persona +
                 $" 【注意】篇幅上限导致 {storiesDropped} 个故事、{prepDropped} 条预设未纳入。";
         }
 
-        return @out;
+        return persona;
     }
 
     /// <summary>The 【背景】dossier body: the composed persona clipped to the
@@ -110,9 +109,9 @@ public static class InterviewDossier
     public static string DossierBody(AnalystProfile bounded)
     {
         string composed = ComposedPersona(bounded);
-        if (G(composed) > 15000)
+        if (GraphemeCount(composed) > ProfileBounds.MaxBackgroundCharacters)
         {
-            composed = ProfileBounds.GraphemePrefix(composed, 15000);
+            composed = ProfileBounds.GraphemePrefix(composed, ProfileBounds.MaxBackgroundCharacters);
         }
         // Trim runs after the clip, so a cut landing next to a space leaves none at the ends.
         string body = composed.Trim();
@@ -136,19 +135,19 @@ public static class InterviewDossier
         {
             return body;
         }
-        if (G(body) + G(tail) <= 15000)
+        if (GraphemeCount(body) + GraphemeCount(tail) <= ProfileBounds.MaxBackgroundCharacters)
         {
             return body + tail;
         }
         // The cut also makes room for the notice itself. Example: body 14900 and tail 300 give
         // overflow 200. The 25-grapheme notice raises it to 225, and 14675 + 25 + 300 = 15000.
         // The notice is measured with the number it will carry, which can have one digit more.
-        int overflow = G(body) + G(tail) - 15000;
-        overflow += G(Notice(overflow + G(Notice(overflow))));
+        int overflow = GraphemeCount(body) + GraphemeCount(tail) - ProfileBounds.MaxBackgroundCharacters;
+        overflow += GraphemeCount(Notice(overflow + GraphemeCount(Notice(overflow))));
         // When the tail alone exceeds the budget, the whole body is cut and the tail is kept in
         // full.
-        overflow = Math.Min(overflow, G(body));
-        return ProfileBounds.GraphemePrefix(body, G(body) - overflow) + Notice(overflow) + tail;
+        overflow = Math.Min(overflow, GraphemeCount(body));
+        return ProfileBounds.GraphemePrefix(body, GraphemeCount(body) - overflow) + Notice(overflow) + tail;
     }
 
     /// <summary>The tag categories an interview prep pack is expected to carry
