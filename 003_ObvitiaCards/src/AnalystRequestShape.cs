@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace Obvitia.Cards;
 
 /// <summary>
-/// 读 <c>Resources/analyst-request-shape.json</c> 里的请求形状。
+/// 读 <c>resources/analyst-request-shape.json</c> 里的请求形状。
 /// 改请求形状 = 改这一个 JSON；本文件只负责读。
 /// </summary>
 public sealed class AnalystRequestShape

@@ -11,7 +11,7 @@ namespace Obvitia.Cards;
 /// filtering the overlay fills with suggestions for backchannels ("嗯", "好的"),
 /// acknowledgements ("got it"), and partial utterances.
 ///
-/// The lexical data lives in /config/auto-trigger-wordsets.json — data, not
+/// The lexical data lives in resources/auto-trigger-wordsets.json — data, not
 /// code — and is shared with the Swift client.
 /// </summary>
 public static class AutoTriggerNoiseFilter

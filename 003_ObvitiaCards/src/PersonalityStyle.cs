@@ -161,14 +161,14 @@ public static class PersonalityStyle
         // Influence. "DX", "" and "DIS" all give null.
         var s = (raw ?? string.Empty).Trim().ToUpperInvariant();
         if (s.Length is < 1 or > 2) return null;
-        var p = FromLetter(s[..1]);
-        if (p == null) return null;
-        if (s.Length == 1) return (p.Value, null);
-        var sec = FromLetter(s[1..2]);
-        if (sec == null) return null;
+        var primary = FromLetter(s[..1]);
+        if (primary == null) return null;
+        if (s.Length == 1) return (primary.Value, null);
+        var secondary = FromLetter(s[1..2]);
+        if (secondary == null) return null;
         // A repeated letter collapses, e.g. "DD" becomes (Dominance, null), so no type adds a
         // clause to itself.
-        return (p.Value, sec == p ? null : sec);
+        return (primary.Value, secondary == primary ? null : secondary);
     }
 
     /// <summary>主语气段加上附子句；slot 不合法时返回空串。</summary>

@@ -29,7 +29,8 @@ public sealed class PromptCardTriggerDriver
         LastOutcome = null;
     }
 
-    public PromptCardTriggerDriver(int quietPeriodMs = 3000, int fastPathMs = 1000)
+    public PromptCardTriggerDriver(
+        int quietPeriodMs = AutoTriggerNoiseFilter.QuietPeriodMs, int fastPathMs = AutoTriggerNoiseFilter.FastPathQuietPeriodMs)
     {
         _quietPeriodMs = quietPeriodMs;
         _fastPathMs = fastPathMs;
