@@ -10,14 +10,14 @@ namespace Obvitia.Session;
 public sealed class MeetingSession : IAsyncDisposable
 {
     private readonly RelayClient _relay;
-    private readonly Func<System.Uri> _sonioxEndpoint;
+    private readonly Func<Uri> _sonioxEndpoint;
     private readonly List<TrackPipeline> _tracks = [];
     private readonly List<SubtitleLine> _merged = [];
     private readonly object _mergeLock = new();
     private CancellationTokenSource? _cts;
     private readonly IConsentGate _consent;
 
-    public MeetingSession(RelayClient relay, Func<System.Uri> sonioxEndpoint, IConsentGate consent)
+    public MeetingSession(RelayClient relay, Func<Uri> sonioxEndpoint, IConsentGate consent)
     {
         _relay = relay;
         _sonioxEndpoint = sonioxEndpoint;
@@ -37,15 +37,15 @@ public sealed class MeetingSession : IAsyncDisposable
     }
 
     /// <remarks>合规闸：没有留档同意就不开麦、不开 WASAPI、不连 Soniox，<c>StartAsync</c> 可重试。</remarks>
-    public async System.Threading.Tasks.Task StartAsync(
+    public async Task StartAsync(
         MeetingMode mode,
         SonioxTranslationMode translation,
         bool diarization,
-        System.Threading.CancellationToken ct = default)
+        CancellationToken ct = default)
     {
         // A non-empty track list means a session is already running. A refused consent returns
         // before any track is added, so a later call can get past this check.
-        if (_tracks.Count > 0) throw new System.InvalidOperationException("会话已经开着了");
+        if (_tracks.Count > 0) throw new InvalidOperationException("会话已经开着了");
 
         // Consent is checked before the token source, any track, the relay, the device or Soniox,
         // so a refusal opens nothing.
@@ -100,10 +100,10 @@ public sealed class MeetingSession : IAsyncDisposable
                 await track.Stt.StartAsync(new SonioxSessionConfig(key.ApiKey, translation, true, diarization), _cts.Token);
 
                 // Pump completes only when both the audio and the transcript loops have ended.
-                track.Pump = System.Threading.Tasks.Task.WhenAll(PumpAudioAsync(track, _cts.Token), PumpTranscriptAsync(track, _cts.Token));
+                track.Pump = Task.WhenAll(PumpAudioAsync(track, _cts.Token), PumpTranscriptAsync(track, _cts.Token));
                 started++;
             }
-            catch (System.Exception ex) when (_tracks.Count > 1)
+            catch (Exception ex) when (_tracks.Count > 1)
             {
                 track.FailureReason = $"{ex.GetType().Name}: {ex.Message}";
                 track.Capture?.Dispose();
@@ -114,23 +114,23 @@ public sealed class MeetingSession : IAsyncDisposable
         // Reached only when several tracks all failed.
         if (started == 0)
         {
-            throw new System.InvalidOperationException("一条轨都没起来：" + string.Join("；", _tracks.Select(t => t.Label + ": " + t.FailureReason)));
+            throw new InvalidOperationException("一条轨都没起来：" + string.Join("；", _tracks.Select(t => t.Label + ": " + t.FailureReason)));
         }
     }
 
-    private async System.Threading.Tasks.Task PumpAudioAsync(TrackPipeline track, System.Threading.CancellationToken ct)
+    private async Task PumpAudioAsync(TrackPipeline track, CancellationToken ct)
     {
         // 降采样器是每条轨自己一份。
-        var dec = new Decimator(63);
-        var fmt = track.Capture!.Format;
+        var decimator = new Decimator(63);
+        var format = track.Capture!.Format;
         // Cancellation ends the loop quietly. A WebSocket error is swallowed only once cancelled;
         // otherwise it faults Pump.
         try
         {
             await foreach (var frame in track.Capture.ReadFramesAsync(ct))
             {
-                var mono = Downmix.ToMono(frame.Samples, fmt.Channels);
-                var s16 = dec.Process(mono);
+                var mono = Downmix.ToMono(frame.Samples, format.Channels);
+                var s16 = decimator.Process(mono);
                 // The decimator can return nothing for a short frame, and empty chunks are not
                 // sent.
                 if (s16.Length > 0)
@@ -139,11 +139,11 @@ public sealed class MeetingSession : IAsyncDisposable
                 }
             }
         }
-        catch (System.OperationCanceledException) { }
+        catch (OperationCanceledException) { }
         catch (System.Net.WebSockets.WebSocketException) when (ct.IsCancellationRequested) { }
     }
 
-    private async System.Threading.Tasks.Task PumpTranscriptAsync(TrackPipeline track, System.Threading.CancellationToken ct)
+    private async Task PumpTranscriptAsync(TrackPipeline track, CancellationToken ct)
     {
         try
         {
@@ -156,21 +156,21 @@ public sealed class MeetingSession : IAsyncDisposable
                 lock (_mergeLock)
                 {
                     track.Assembler.Process(msg);
-                    var fin = track.Assembler.Finalized;
-                    changed = fin.Count > track.MergedCount;
+                    var finalized = track.Assembler.Finalized;
+                    changed = finalized.Count > track.MergedCount;
                     // A late translation updates the assembler's last line in place; its merged copy follows.
-                    if (track.MergedCount > 0 && fin[track.MergedCount - 1].Translation != _merged[track.LastMergedAt].Translation)
+                    if (track.MergedCount > 0 && finalized[track.MergedCount - 1].Translation != _merged[track.LastMergedAt].Translation)
                     {
-                        _merged[track.LastMergedAt] = fin[track.MergedCount - 1] with { Origin = track.Label };
+                        _merged[track.LastMergedAt] = finalized[track.MergedCount - 1] with { Origin = track.Label };
                         changed = true;
                     }
-                    for (var i = track.MergedCount; i < fin.Count; i++)
+                    for (var i = track.MergedCount; i < finalized.Count; i++)
                     {
-                        _merged.Add(fin[i] with { Origin = track.Label });
+                        _merged.Add(finalized[i] with { Origin = track.Label });
                         track.LastMergedAt = _merged.Count - 1;
                     }
 
-                    track.MergedCount = fin.Count;
+                    track.MergedCount = finalized.Count;
                 }
 
                 // Raised outside the lock; it fires for every message while a draft is pending.
@@ -180,7 +180,7 @@ public sealed class MeetingSession : IAsyncDisposable
                 }
             }
         }
-        catch (System.OperationCanceledException) { }
+        catch (OperationCanceledException) { }
         catch (System.Net.WebSockets.WebSocketException) when (ct.IsCancellationRequested) { }
     }
 
@@ -200,7 +200,7 @@ public sealed class MeetingSession : IAsyncDisposable
         }).ToList(),
     };
 
-    public async System.Threading.Tasks.ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         // Cancel, then dispose captures to end the frame reads. Await the pumps before disposing
         // Stt so no send hits a disposed client. Errors are swallowed so every track gets cleaned
