@@ -14,5 +14,5 @@ public static class PromptCardFailureCode
             : $"http-{status}";
 
     /// <summary>从一个 <see cref="RelayException"/> 编码。</summary>
-    public static string Of(RelayException r) => Http((int)r.StatusCode, r.FailureScope);
+    public static string Of(RelayException error) => Http((int)error.StatusCode, error.FailureScope);
 }

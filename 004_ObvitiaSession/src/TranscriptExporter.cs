@@ -70,14 +70,14 @@ public static class TranscriptExporter
         var sb = new StringBuilder(body);
         // Review lines are joined with CRLF, while the body above uses AppendLine and so the
         // platform newline.
-        foreach (var l in ReviewLines(lines, cards, mode)) sb.Append("\r\n") .Append(l);
+        foreach (var l in ReviewLines(lines, cards, mode)) sb.Append("\r\n").Append(l);
         return sb.ToString();
     }
 
     /// <summary>「逐题复盘（提示卡 × 实际回答）」段 — 回合对齐。</summary>
     private static List<string> ReviewLines(IReadOnlyList<SubtitleLine> lines, IReadOnlyList<CardRecord> cards, MeetingMode mode)
     {
-        var @out = new List<string> { "", Separator, "逐题复盘（提示卡 × 实际回答）", "" };
+        var review = new List<string> { "", Separator, "逐题复盘（提示卡 × 实际回答）", "" };
         var turns = Turns(lines, mode);
         var used = new HashSet<CardRecord>();
         for (int i = 0; i < turns.Count; i++)
@@ -86,77 +86,77 @@ public static class TranscriptExporter
             if (!turn.IsRemote) continue;          // 只为对方的发言块配提示卡
             var start = turn.Lines[0].StartMs;
             var end = turn.Lines[^1].StartMs;
-            @out.Add("[" + Stamp(start) + "] 问：" + string.Join(" ", turn.Lines.Select(l => l.Text.Trim())));
+            review.Add("[" + Stamp(start) + "] 问：" + string.Join(" ", turn.Lines.Select(l => l.Text.Trim())));
             // A card belongs to this turn when its question start falls between the first and last
             // line starts; a null bound leaves that side open, so the match widens instead of
             // failing.
             var matched = cards.Where(c => c.QuestionStartMs is { } s && s >= (start ?? int.MinValue) && s <= (end ?? int.MaxValue)).ToList();
             foreach (var c in matched) used.Add(c);
-            if (matched.Count == 0) @out.Add("        提示：（无）");
-            else foreach (var c in matched) @out.AddRange(HintLines(c));
+            if (matched.Count == 0) review.Add("        提示：（无）");
+            else foreach (var c in matched) review.AddRange(HintLines(c));
             // The answer is only the turn right after this one, and only when it is local;
             // otherwise the placeholder is printed.
             var reply = i + 1 < turns.Count && !turns[i + 1].IsRemote
                 ? string.Join(" ", turns[i + 1].Lines.Select(l => l.Text.Trim()))
                 : null;
-            @out.Add("        回答：" + (reply ?? EmptyPlaceholder));
+            review.Add("        回答：" + (reply ?? EmptyPlaceholder));
         }
         // Cards that no remote turn took, with or without a start time, are listed as unaligned.
         var unaligned = cards.Where(c => !used.Contains(c)).ToList();
         if (unaligned.Count > 0)
         {
-            @out.Add("");
-            @out.Add(Separator);
-            @out.Add("未能对齐到具体问题的提示卡（触发时还没有已定稿的对方发言）");
-            @out.Add("");
-            foreach (var c in unaligned) { @out.Add("        问：（无）"); @out.AddRange(HintLines(c)); }
+            review.Add("");
+            review.Add(Separator);
+            review.Add("未能对齐到具体问题的提示卡（触发时还没有已定稿的对方发言）");
+            review.Add("");
+            foreach (var c in unaligned) { review.Add("        问：（无）"); review.AddRange(HintLines(c)); }
         }
-        return @out;
+        return review;
     }
 
     // 第一句 → 「        提示：<原文>」，其余句缩进；中文非空时另起「（中文）」行；有关键词时追加「关键词：」行。
     private static List<string> HintLines(CardRecord c)
     {
         if (c.KeySentences.Count == 0) return new() { "        提示：" + EmptyPlaceholder };
-        var @out = new List<string>();
-        for (int gi = 0; gi < c.KeySentences.Count; gi++)
+        var lines = new List<string>();
+        for (int index = 0; index < c.KeySentences.Count; index++)
         {
-            var (src, zh) = c.KeySentences[gi];
-            @out.Add(gi == 0 ? "        提示：" + src : "              " + src);
-            if (!string.IsNullOrWhiteSpace(zh)) @out.Add("              （中文）" + zh);
+            var (src, zh) = c.KeySentences[index];
+            lines.Add(index == 0 ? "        提示：" + src : "              " + src);
+            if (!string.IsNullOrWhiteSpace(zh)) lines.Add("              （中文）" + zh);
         }
-        if (c.Points.Count > 0) @out.Add("              关键词：" + string.Join(" / ", c.Points));
-        return @out;
+        if (c.Points.Count > 0) lines.Add("              关键词：" + string.Join(" / ", c.Points));
+        return lines;
     }
 
     /// <summary>把字幕行按说话人连成"发言块"；夹在两段对方发言之间的短应答会被吸收，两段对方发言连成一块。</summary>
     private static List<Turn> Turns(IReadOnlyList<SubtitleLine> lines, MeetingMode mode)
     {
-        var @out = new List<Turn>();
+        var turns = new List<Turn>();
         foreach (var line in lines)
         {
             // Remote is decided by the resolved label, so a line with an Origin or Speaker value
             // never counts as remote, even in online mode.
             bool remote = SpeakerLabel(line, mode) == "对方";
-            if (@out.Count > 0 && @out[^1].IsRemote == remote) @out[^1].Lines.Add(line);
-            else @out.Add(new Turn(remote, new List<SubtitleLine> { line }));
+            if (turns.Count > 0 && turns[^1].IsRemote == remote) turns[^1].Lines.Add(line);
+            else turns.Add(new Turn(remote, new List<SubtitleLine> { line }));
         }
         // 吸收不超过 BackchannelCharacterLimit 个字的短应答。
-        for (int i = @out.Count - 2; i >= 1; i--)
+        for (int i = turns.Count - 2; i >= 1; i--)
         {
-            if (@out[i].IsRemote) continue;
+            if (turns[i].IsRemote) continue;
             // The merge runs from the end toward the start so RemoveAt on i+1 and i never shifts
             // an index still to be visited. A short local reply sits between two remote turns and
             // has at most 12 trimmed characters in total. It is folded into the earlier remote
             // turn along with the following one. The first and last turns are never candidates.
-            if (@out[i].Lines.Sum(l => l.Text.Trim().Length) <= BackchannelCharacterLimit && @out[i - 1].IsRemote && @out[i + 1].IsRemote)
+            if (turns[i].Lines.Sum(l => l.Text.Trim().Length) <= BackchannelCharacterLimit && turns[i - 1].IsRemote && turns[i + 1].IsRemote)
             {
-                @out[i - 1].Lines.AddRange(@out[i + 1].Lines);
-                @out.RemoveAt(i + 1);
-                @out.RemoveAt(i);
+                turns[i - 1].Lines.AddRange(turns[i + 1].Lines);
+                turns.RemoveAt(i + 1);
+                turns.RemoveAt(i);
             }
         }
-        return @out;
+        return turns;
     }
 
     /// <summary>一张提示卡：触发问题的开始时间、提示句（原文, 中文）、关键词。</summary>

@@ -186,27 +186,27 @@ public static partial class MeetingTitleGenerator
     {
         // Every line break kind, including the Unicode line and paragraph separators, becomes a
         // space so the title is one line.
-        var sb = string.Join(" ", raw.Split(Newlines));
+        var title = string.Join(" ", raw.Split(Newlines));
         // Runs of spaces and tabs collapse to one space.
-        sb = string.Join(" ", sb.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries));
-        while (sb.Length > 0 && Quotes.Contains(sb[0]))
+        title = string.Join(" ", title.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries));
+        while (title.Length > 0 && Quotes.Contains(title[0]))
         {
-            sb = sb[1..];
+            title = title[1..];
         }
         // Trailing quotes and full stops are stripped together in one loop, so ending quotes after
         // a period are removed as well.
-        while (sb.Length > 0
-               && (Quotes.Contains(sb[^1]) || sb[^1] is '.' or '。'))
+        while (title.Length > 0
+               && (Quotes.Contains(title[^1]) || title[^1] is '.' or '。'))
         {
-            sb = sb[..^1];
+            title = title[..^1];
         }
-        sb = sb.Trim([' ', '\t']);
+        title = title.Trim([' ', '\t']);
         var max = MeetingSummaryPromptCorpus.Shared.Title.MaxTitleCharacters;
-        if (sb.Length > max)
+        if (title.Length > max)
         {
             // Trim again after truncating, since the cut can leave a trailing space.
-            sb = sb[..max].Trim([' ', '\t']);
+            title = title[..max].Trim([' ', '\t']);
         }
-        return sb;
+        return title;
     }
 }
