@@ -6,13 +6,12 @@ using Obvitia.Session;
 namespace Obvitia.Windows;
 
 /// <summary>
-/// Commitment 讨论稿 §4.1 的 Windows 形式——会前 OOBE 同意（讨论稿 §4.3
-/// 第一关的第二件套「分享语字段与赞赏的关系」就印在这里）。与引擎侧同意
+/// 会前 OOBE 同意的 Windows 形式（「分享语字段与赞赏的关系」就印在这里）。与引擎侧同意
 /// 门（quicksilver_pending_reply / share_captured 的 HttpProgress::NeedsConsent）
 /// 同闸、同版本戳——点「同意」双侧同时生效，不必重复点（见 UserConsentGate.cs）。
 ///
-/// 这里只是对话框**形状**落地；模态期语义（膳魔瓶正文、Esc 不复用为「事后删除」
-/// （硬约束 #8）、继续按钮语义）延到产品面设计期，与 Mac 同一道待定（docs/issues.md）。
+/// 这里只是对话框**形状**落地；模态期语义（膳魔瓶正文、Esc 不复用为「事后删除」、
+/// 继续按钮语义）延到产品面设计期，与 Mac 同一道待定。
 /// </summary>
 public partial class ConsentWindow : Window
 {

@@ -8,9 +8,9 @@ using Obvitia.Session;
 namespace Obvitia.Windows;
 
 /// <summary>
-/// 设置 → 授权 页（邀请码与支持回执，issue「邀请码与支持回执」）的
+/// 设置 → 授权 页（邀请码与支持回执）的
 /// 「输入邀请码」sheet——Mac `InviteCodeSheetController.swift` 的 Windows
-/// 平替（Track B,delegated）。硬约束 #9：点「继续」由本窗口自己先通过
+/// 平替。点「继续」由本窗口自己先通过
 /// `GET /v1/me` 验总闸（用户面读取本地投影，会碰网络）判定有效，才落盘
 /// `subscription_token`；未通过留在本窗口内显逐句。
 /// <para>验总闸的失败类型与顶栏「笔费查询」（EntitlementCheckAsync）复用

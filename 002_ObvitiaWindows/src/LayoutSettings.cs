@@ -6,12 +6,12 @@ using System.Text.Json.Serialization;
 namespace Obvitia.Windows;
 
 /// <summary>
-/// 浮窗非边框布局偏好——**本机**单设备设置（与服务端设置 P0 边界无关：
+/// 浮窗非边框布局偏好——**本机**单设备设置（
 /// 浮动但非置顶不进「偏好随账号多设备同步」白名单，Mac IslandLayout.swift:13-18）。
 ///
-/// 边框属性面板（issue「窗口边框属性面板」，Mac 单写者 2f897f3）收纳的那组
-/// 非边框按钮：字号调节 + 会中/会后置顶。拖拽排列与透明度审议后砍掉
-/// （边框adjustment_2026-05-24-064456.md）。与 Mac 共用 layout.json 契约
+/// 边框属性面板收纳的那组
+/// 非边框按钮：字号调节 + 会中/会后置顶。拖拽排列与透明度审议后砍掉。
+/// 与 Mac 共用 layout.json 契约
 /// （IslandLayoutStore.swift:16-22 注释）：`font_step` / `always_on_top` /
 /// `prompt_first` + 将进白名单的 `opacity`——日后「偏好多设备同步」落地时
 /// 是 PATCH 体里的同名字段，现在就要用同名，白名单落地时才不用改键。
@@ -28,9 +28,9 @@ public sealed class LayoutSettings
     [JsonPropertyName("always_on_top")]
     public bool AlwaysOnTopDuringMeeting { get; set; }
 
-    /// <summary>展示面板给到的 prompt 自动落聚焦侧——Mac 写入臂 PR-3
+    /// <summary>展示面板给到的 prompt 自动落聚焦侧——Mac 写入臂
     /// （layout.json 的 prompt_first 键）。开 = 焦点门窗口开着就把自动落
-    /// 喂给它（聚焦侧对齐 focus-side-mirror 讨论稿）；关 = 回退旧样式（仅
+    /// 喂给它（聚焦侧对齐）；关 = 回退旧样式（仅
     /// 键入队列）。默认开，与 Mac 同款。</summary>
     [JsonPropertyName("prompt_first")]
     public bool PromptFirst { get; set; } = true;
