@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     private SpeakerAttribution? _attr;
     private string _cardModel = "deepseek-v4-flash";
     private EndpointFailoverDecider _endpointDecider = new();
-    private readonly PromptCardTriggerDriver _trigger = new(3000, 1000);
+    private readonly PromptCardTriggerDriver _trigger = new(AutoTriggerNoiseFilter.QuietPeriodMs, AutoTriggerNoiseFilter.FastPathQuietPeriodMs);
     private DateTimeOffset _lastConsentCheck = DateTimeOffset.MinValue;
     private const int ConsentRecheckMs = 2000;
     private int _cardFedCount, _calFedCount, _cardBusy;
@@ -90,9 +90,9 @@ public partial class MainWindow : Window
             // OBVITIA_AUTO_START: live-run driver only — starts a meeting without anyone clicking Start.
             if (Environment.GetEnvironmentVariable("OBVITIA_AUTO_START") == "1")
             {
-                var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+                var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
                 t.Tick += (_, _) => { t.Stop(); AutoLog("AUTO_STARTING"); OnStartStop(StartStopButton,
-                    new System.Windows.RoutedEventArgs()); };
+                    new RoutedEventArgs()); };
                 t.Start();
             }
 
@@ -110,8 +110,8 @@ public partial class MainWindow : Window
     /// Shows what is still missing before a meeting can start (invite code, consent).
     private void EvaluateReadiness()
     {
-        var cfg = Obvitia.Session.AppConfig.Load();
-        if (cfg is Obvitia.Session.AppConfig.Missing)
+        var cfg = AppConfig.Load();
+        if (cfg is AppConfig.Missing)
         {
             // 邀请码：同一次进程内只主动弹一次，免得每次判定都弹一遍。
             if (!_invitePrompted)
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
             return;
         }
         InviteButton.Visibility = Visibility.Collapsed;
-        _config = (AppConfig)cfg;
+        _config = cfg;
 
         var services = new[] { CloudService.ObvitiaRelay, CloudService.Soniox };
         if (!_userGate.IsConsentGiven(services))
@@ -169,10 +169,10 @@ public partial class MainWindow : Window
         if (_config == null) return;
         try
         {
-            var c = new Obvitia.Relay.RelayClient(_config.RelayBaseUrl, _config.SubscriptionToken);
-            await c.GetEntitlementAsync();
+            var client = new RelayClient(_config.RelayBaseUrl, _config.SubscriptionToken);
+            await client.GetEntitlementAsync();
         }
-        catch (Obvitia.Relay.RelayException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        catch (RelayException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {
             // Only 401 means the code was revoked; other failures fall through to the silent
             // catch.
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
     {
         var path = Environment.GetEnvironmentVariable("OBVITIA_AUTO_LOG");
         if (string.IsNullOrWhiteSpace(path)) return;
-        try { System.IO.File.AppendAllText(path, $"{DateTimeOffset.UtcNow:O} {marker}\n"); }
+        try { File.AppendAllText(path, $"{DateTimeOffset.UtcNow:O} {marker}\n"); }
         catch { /* diagnostics must never break the app */ }
     }
 
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
         // Finish is only tried while no self speaker is known yet, and only once there is at least
         // one final row to time against.
         if (cal.SelfSpeaker == null && finalized.Count > 0 &&
-            cal.Progress(finalized[^1].StartMs ?? 0, 2000)
+            cal.Progress(finalized[^1].StartMs ?? 0, FinalizationGraceMs)
                 == SpeakerCalibration.ProgressState.Ready)
             cal.Finish();
 
@@ -459,10 +459,10 @@ public partial class MainWindow : Window
             var relay = new RelayClient(_endpoints.Current, _config.SubscriptionToken);
             _relay = relay;
 
-            var ent = await relay.GetEntitlementAsync();
+            var entitlement = await relay.GetEntitlementAsync();
             // The card model comes from the entitlement, through the server-owned card model controls.
             // The field's initial value is only used until a start reaches this point.
-            _cardModel = PromptCardModel.Resolve(ent.ChatUpstream, ent.SelectedModel) ?? ent.SelectedModel;
+            _cardModel = PromptCardModel.Resolve(entitlement.ChatUpstream, entitlement.SelectedModel) ?? entitlement.SelectedModel;
 
             // The two pickers form one two-way pair; an unsupported or identical pair means no translation.
             var a = LangOf(LangABox);
@@ -473,15 +473,15 @@ public partial class MainWindow : Window
                 // If exactly one language is unsupported, that one is named. If both are
                 // unsupported, the first check fails on a, so a is named.
                 ShowBanner("语言 " + (SonioxLanguage.IsSupported(a) ? b : a) + " 不在厂商支持的清单里 —— 本场不翻译。");
-                translation = new Obvitia.Stt.SonioxTranslationMode.None();
+                translation = new SonioxTranslationMode.None();
             }
             else if (a == b)
             {
                 ShowBanner("互译两侧选了同一种语言 —— 本场不翻译。要译文请把其中一侧改掉。");
-                translation = new Obvitia.Stt.SonioxTranslationMode.None();
+                translation = new SonioxTranslationMode.None();
             }
             else
-                translation = new Obvitia.Stt.SonioxTranslationMode.TwoWay(a, b);
+                translation = new SonioxTranslationMode.TwoWay(a, b);
             // The topology is fixed for the whole meeting at start; the setup section is hidden
             // while the meeting runs.
             _dual = TopoDual.IsChecked == true;
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
             EmptyHint.Visibility    = Visibility.Collapsed;
             // A language warning shown above stays up for the meeting; the banner is cleared only
             // when translation is active.
-            if (translation is not Obvitia.Stt.SonioxTranslationMode.None) HideBanner();
+            if (translation is not SonioxTranslationMode.None) HideBanner();
             _diagTimer.Start();
             SetMeetingUi(true);
             AutoLog("AUTO_RECORDING");
@@ -539,7 +539,7 @@ public partial class MainWindow : Window
             if (int.TryParse(Environment.GetEnvironmentVariable("OBVITIA_AUTO_STOP_SECONDS"),
                              out var autoStop) && autoStop > 0)
             {
-                var t = new System.Windows.Threading.DispatcherTimer
+                var t = new DispatcherTimer
                 { Interval = TimeSpan.FromSeconds(autoStop) };
                 t.Tick += async (_, _) => { t.Stop(); AutoLog("AUTO_STOPPING"); await StopMeetingAsync(); AutoLog("AUTO_DONE"); Close(); };
                 t.Start();
@@ -619,10 +619,10 @@ public partial class MainWindow : Window
             {
                 var f = finalized[i];
                 // Attribution-undetermined rows are passed as unknown, not as the other party.
-                bool? remotetrig = _dual ? f.Origin == "对方" : _attr?.IsRemote(false, f.Speaker);
+                bool? isRemote = _dual ? f.Origin == "对方" : _attr?.IsRemote(false, f.Speaker);
                 // The key "{index}@{StartMs}" identifies a final row to the trigger. For example,
                 // row 7 starting at 12345 ms becomes "7@12345".
-                _trigger.IngestFinal($"{i}@{f.StartMs}", f.Text, remotetrig,
+                _trigger.IngestFinal($"{i}@{f.StartMs}", f.Text, isRemote,
                     _clock.StreamTimeFor(f.StartMs, DateTimeOffset.Now.ToUnixTimeMilliseconds()));
             }
             _clock.OnTranscript(finalized.Count, finalized.Count > 0 ? finalized[^1].StartMs : null,
@@ -657,7 +657,7 @@ public partial class MainWindow : Window
             if (_fullTextMode)
                 FullTextBox.Text = TranscriptExporter.RowsText(_lastTranscript, _lastMode);
 
-        }), Array.Empty<object>());
+        }));
     }
 
     /// <summary>The live draft text of one track ("我" / "对方"), or empty.</summary>
@@ -669,18 +669,18 @@ public partial class MainWindow : Window
     private void RefreshDiagnostics()
     {
         if (_session is null) return;
-        var d = _session.Diagnostics();
+        var diagnostics = _session.Diagnostics();
         DiagText.Text = string.Join("  ｜  ",
-                d.Tracks.Select(t =>
+                diagnostics.Tracks.Select(t =>
                     t.FailureReason is null
                         ? $"{t.Label}轨 帧{t.DeviceFrames} 发{t.AudioBytesSent/1024}KB "
                         + $"token{t.TokensReceived} 电平{t.SystemPeak.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)}"
                         : $"{t.Label}轨 ✗ {t.FailureReason}"))
-            + $"  ｜  丢包 {d.DroppedFrames}";
+            + $"  ｜  丢包 {diagnostics.DroppedFrames}";
 
         // A failed track must be visible — otherwise the user sees only one side's text
         // and thinks the app dropped the meeting.
-        foreach (var t in d.Tracks)
+        foreach (var t in diagnostics.Tracks)
         {
             var banner = t.Label == "我" ? BannerMe : BannerThem;
             if (t.FailureReason is not null)
@@ -726,7 +726,7 @@ public partial class MainWindow : Window
         CopyCardButton.Visibility = Visibility.Visible;
     }
 
-    private Obvitia.Session.IConsentGate _consent;
+    private IConsentGate _consent;
 
     private void OnCardTick()
     {
@@ -831,12 +831,12 @@ public partial class MainWindow : Window
             CardStatus.Text = $"{sw.ElapsedMilliseconds}ms · {_cardModel}";
             _endpointDecider.NoteSuccess();
         }
-        catch (Obvitia.Relay.RelayException ex)
+        catch (RelayException ex)
         {
             ShowCardPlaceholder($"发不出去\n[http-{(int)ex.StatusCode}]");
             CardStatus.Text = $"服务端拒绝：{(int)ex.StatusCode} {ex.Code}";
         }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             ShowCardPlaceholder("发不出去\n[net-offline]");
             CardStatus.Text = $"网络错误：{ex.GetType().Name}";
@@ -850,13 +850,13 @@ public partial class MainWindow : Window
                 _relay = new RelayClient(eps.Current, _config!.SubscriptionToken);
                 // After switching, the model is re-read from the new endpoint. If that fails, the
                 // previous model name is kept.
-                try { var e2 = await _relay.GetEntitlementAsync(); _cardModel = PromptCardModel.Resolve(e2.ChatUpstream, e2.SelectedModel) ?? e2.SelectedModel; }
+                try { var entitlement = await _relay.GetEntitlementAsync(); _cardModel = PromptCardModel.Resolve(entitlement.ChatUpstream, entitlement.SelectedModel) ?? entitlement.SelectedModel; }
                 catch { /* model list from fallback may differ */ }
                 CardStatus.Text = $"已切换备用服务端 · {eps.Current.Host}";
                 AutoLog($"ENDPOINT_FAILOVER {eps.Current}");
             }
         }
-        catch (Obvitia.Cards.PromptCardParseException ex)
+        catch (PromptCardParseException ex)
         {
             ShowCardPlaceholder("暂无建议");
             CardStatus.Text = "卡片形状不对：" + ex.Message;
@@ -937,11 +937,11 @@ public partial class MainWindow : Window
             while (File.Exists(path))
                 path = Path.Combine(folder, $"Obvitia-会议-{stamp}-{n++}.txt");
             // `new UTF8Encoding(true)` writes a byte-order mark.
-            var previous = new UTF8Encoding(true);
+            var utf8WithBom = new UTF8Encoding(true);
 
             // The plain transcript is written first, so a failure while building the
             // card-annotated text still leaves a readable file.
-            File.WriteAllText(path, TranscriptExporter.Text(_lastTranscript, _startedAt, _lastMode), previous);
+            File.WriteAllText(path, TranscriptExporter.Text(_lastTranscript, _startedAt, _lastMode), utf8WithBom);
 
             // Rewrite with the cards annotated; the plain transcript is already on disk.
             try
@@ -949,7 +949,7 @@ public partial class MainWindow : Window
                 // The card annotations are written in a second pass over the same file. If that
                 // fails, the plain version from above remains on disk.
                 var full = TranscriptExporter.Text(_lastTranscript, _startedAt, _lastMode, _cardRecords);
-                File.WriteAllText(path, full, previous);
+                File.WriteAllText(path, full, utf8WithBom);
             }
             catch { /* text is saved; card annotation is best-effort */ }
 
