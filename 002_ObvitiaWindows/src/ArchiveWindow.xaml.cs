@@ -140,15 +140,15 @@ public partial class ArchiveWindow : Window
 
         // A non-blank summary.md takes priority. A blank file or an IO error falls back to the
         // transcript in meeting.json.
-        var summaryFile = Path.Combine(entry.Folder, "summary.md");
+        var summaryFile = Path.Combine(entry.Folder, MeetingArchiveWriter.SummaryFileName);
         if (File.Exists(summaryFile))
         {
             try
             {
-                var md = File.ReadAllText(summaryFile);
-                if (!string.IsNullOrWhiteSpace(md))
+                var markdown = File.ReadAllText(summaryFile);
+                if (!string.IsNullOrWhiteSpace(markdown))
                 {
-                    DetailBody.Text = md;
+                    DetailBody.Text = markdown;
                     return;
                 }
             }
@@ -161,10 +161,10 @@ public partial class ArchiveWindow : Window
         try
         {
             // Any failure here, whether a missing file or bad JSON, ends in the catch below.
-            var a = MeetingArchive.Decode(File.ReadAllText(Path.Combine(entry.Folder, "meeting.json")));
-            DetailBody.Text = a.Lines.Count == 0
+            var archive = MeetingArchive.Decode(File.ReadAllText(Path.Combine(entry.Folder, MeetingArchiveWriter.MeetingFileName)));
+            DetailBody.Text = archive.Lines.Count == 0
                 ? Loc.T(Strings.MeetingHasNoLines)
-                : MeetingSummaryTranscript.Render(a, Loc.I.Language.Wire(), false);
+                : MeetingSummaryTranscript.Render(archive, Loc.I.Language.Wire(), false);
         }
         catch (Exception)
         {
@@ -279,7 +279,7 @@ public partial class ArchiveWindow : Window
     /// </summary>
     private void RebindSummarizeCaption()
     {
-        var binding = new System.Windows.Data.Binding("[SummarizeAndArchive]")
+        var binding = new Binding("[SummarizeAndArchive]")
         {
             Source = Loc.I,
         };
