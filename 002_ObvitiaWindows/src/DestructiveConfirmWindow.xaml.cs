@@ -28,7 +28,7 @@ public partial class DestructiveConfirmWindow : Window
     /// <summary>
     /// Closing through the title bar leaves DialogResult null, which counts as cancel.
     /// </summary>
-    public static bool Ask(System.Windows.Window owner, DestructiveConfirm request) =>
+    public static bool Ask(Window owner, DestructiveConfirm request) =>
         new DestructiveConfirmWindow(request) { Owner = owner }.ShowDialog() == true;
 
     private void OnConfirm(object sender, RoutedEventArgs e) => DialogResult = true;

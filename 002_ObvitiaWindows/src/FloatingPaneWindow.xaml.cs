@@ -13,7 +13,7 @@ public partial class FloatingPaneWindow : Window
     bool _closed;
     WindowPolicy _policy = WindowPolicy.None;
 
-    public FloatingPaneWindow(string title, System.Windows.UIElement content)
+    public FloatingPaneWindow(string title, UIElement content)
     {
         InitializeComponent();
         Title = title;
@@ -39,7 +39,7 @@ public partial class FloatingPaneWindow : Window
             CaptureExclusionFailed?.Invoke();
     }
 
-    public System.Windows.UIElement? ReleaseContentAndClose()
+    public UIElement? ReleaseContentAndClose()
     {
         // Set before Close so the Closing handler does not raise DockRequested again.
         _dockingInProgress = true;

@@ -373,11 +373,11 @@ public partial class OnboardingWindow : Window
 public static class CallTypeChecklist
 {
     public static System.Windows.Controls.StackPanel Build(
-        Obvitia.Cards.Onboarding.OrgPolicy policy, Action onNeedOne, Action onChanged)
+        OrgPolicy policy, Action onNeedOne, Action onChanged)
     {
         var panel = new System.Windows.Controls.StackPanel();
         var selection = FirstRunHost.CallTypes;
-        foreach (var scenario in Obvitia.Cards.Onboarding.CallTypeSelection.InDisplayOrder(policy.AllowedCallTypes))
+        foreach (var scenario in CallTypeSelection.InDisplayOrder(policy.AllowedCallTypes))
         {
             // Each row's handlers use this row's scenario.
             var inner = scenario;
@@ -515,7 +515,7 @@ public static class OrgPolicyRows
         }
         // Chinese text joins with the ideographic comma 、 and other languages with ", ".
         Row(T("orgAllowedCallTypes"), string.Join(
-            Loc.I.Language == Obvitia.Session.Localization.AppLanguage.Zh ? "、" : ", ",
+            Loc.I.Language == AppLanguage.Zh ? "、" : ", ",
             policy.AllowedCallTypes.Select(FirstRunHost.ScenarioTitle)), panel);
         Row(T("orgSummaryExport"), Allowed(policy.SummaryExport), panel);
         Row(T("orgFollowUpEmail"), Allowed(policy.FollowUpEmail), panel);

@@ -280,7 +280,7 @@ public partial class PersonWindow : Window
         finally { _populating = false; }
     }
 
-    private static Obvitia.Session.Localization.L? HintFor(string key, CounterpartSchema.Kind kind)
+    private static L? HintFor(string key, CounterpartSchema.Kind kind)
     {
         if (key == "summary") return Strings.PeopleHintSummary;
         return kind switch

@@ -105,7 +105,7 @@ public partial class SummaryWindow : Window
 
     void RebindCopyCaption() =>
         BindingOperations.SetBinding(CopyButton, ContentProperty,
-            new System.Windows.Data.Binding("[CopyAll]") { Source = Loc.I });
+            new Binding("[CopyAll]") { Source = Loc.I });
 
     void OnClose(object sender, RoutedEventArgs e) => Close();
 }
