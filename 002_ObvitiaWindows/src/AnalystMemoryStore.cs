@@ -83,7 +83,7 @@ public sealed class AnalystMemoryStore
             if (note is null) continue;
             // Cutting by grapheme rather than by char keeps a surrogate pair or combining sequence
             // whole at the 15000 boundary.
-            var bounded = ProfileBounds.GraphemePrefix(note.Trim(), 15000);
+            var bounded = ProfileBounds.GraphemePrefix(note.Trim(), ProfileBounds.MaxBackgroundCharacters);
             if (bounded.Length == 0) continue;
             // The check runs against the growing text, so a note already on disk or earlier in the
             // same batch is skipped; a note that is only a substring of an existing line also

@@ -87,7 +87,7 @@ public sealed class SummaryMapPanel : Panel {
         // folds it.
         if (!_collapsed.Remove(node)) _collapsed.Add(node);
         // The focus check must come before Rebuild, which throws the old boxes away.
-        var wasFocused = _views.TryGetValue(node, out var key) && key.IsKeyboardFocusWithin;
+        var wasFocused = _views.TryGetValue(node, out var view) && view.IsKeyboardFocusWithin;
         Rebuild();
         if (wasFocused && _views.TryGetValue(node, out var fresh)) fresh.Focus();
     }
@@ -139,9 +139,9 @@ public sealed class SummaryMapPanel : Panel {
             el.Measure(new Size(MaxColumnWidth, double.PositiveInfinity));
             natural[d] = Math.Max(natural[d], el.DesiredSize.Width);
         }
-        // The 40-pixel gap between columns is assumed here; it has to match the spacing
-        // SummaryMapLayout puts between depths, or fit mode will misjudge the total.
-        var gaps = 40.0 * (cols - 1);
+        // The gap between columns is the one SummaryMapLayout puts between depths, so fit mode
+        // judges the total as the layout will space it.
+        var gaps = SummaryMapLayout.ColumnGap * (cols - 1);
         var total = natural.Sum();
         // Only shrink to fit when there is a horizontal budget to respect;
         // unbounded hosts keep natural widths.
