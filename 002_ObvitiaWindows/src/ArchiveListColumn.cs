@@ -12,8 +12,8 @@ public static class ArchiveListColumn
         var value = double.IsFinite(preferred) ? preferred : minList;
         // With 1000 available and a 600 detail floor, a 500 preference becomes 400; a zero or
         // negative width leaves the preference alone.
-        if (available > 0) value = System.Math.Min(value, available - minDetail);
+        if (available > 0) value = Math.Min(value, available - minDetail);
         // Applied last, so the list minimum wins even when the detail floor cannot be met.
-        return System.Math.Max(minList, value);
+        return Math.Max(minList, value);
     }
 }

@@ -25,18 +25,18 @@ public static class ArchiveTextScale
         if (!double.IsFinite(value)) return Default;
         var best = Steps[0];
         foreach (var step in Steps)
-            if (System.Math.Abs(step - value) < System.Math.Abs(best - value)) best = step;
+            if (Math.Abs(step - value) < Math.Abs(best - value)) best = step;
         return best;
     }
-    public static double Next(double value) => Steps[System.Math.Min(IndexOf(value) + 1, Steps.Count - 1)];
-    public static double Previous(double value) => Steps[System.Math.Max(IndexOf(value) - 1, 0)];
+    public static double Next(double value) => Steps[Math.Min(IndexOf(value) + 1, Steps.Count - 1)];
+    public static double Previous(double value) => Steps[Math.Max(IndexOf(value) - 1, 0)];
     public static bool IsLargest(double value) => IndexOf(value) == Steps.Count - 1;
     public static bool IsSmallest(double value) => IndexOf(value) == 0;
     /// <summary>
     /// 1.15 rounds to 115 and prints "115%" with invariant digits in any culture.
     /// </summary>
     public static string Percent(double value) =>
-        System.Math.Round(Snap(value) * 100).ToString(CultureInfo.InvariantCulture) + "%";
+        Math.Round(Snap(value) * 100).ToString(CultureInfo.InvariantCulture) + "%";
 
     private static int IndexOf(double value)
     {

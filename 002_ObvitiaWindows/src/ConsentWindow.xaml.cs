@@ -28,14 +28,14 @@ public partial class ConsentWindow : Window
 
         // 同一份 replies.tsv 的非事件语料（分区 _obvitia_consent*）——
         // 正文/措辞改动只改那份，与内置自动回复同一条通道（UserConsentStrings.swift:6-8）。
-        var c = ConsentCorpus.Shared;
-        HeadlineText.Text = c.Headline.Zh;
+        var corpus = ConsentCorpus.Shared;
+        HeadlineText.Text = corpus.Headline.Zh;
         // AppendMarkdownBold only appends, so any existing inlines are cleared first.
         LedeText.Inlines.Clear();
-        AppendMarkdownBold(LedeText, c.Lede.Zh);
-        AcknowledgeText.Text = c.Acknowledge.Zh;
+        AppendMarkdownBold(LedeText, corpus.Lede.Zh);
+        AcknowledgeText.Text = corpus.Acknowledge.Zh;
         // Items are shown in corpus order, each as a titled block of lines.
-        foreach (var item in c.Items)
+        foreach (var item in corpus.Items)
         {
             var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 14) };
             var itemTitle = new TextBlock

@@ -30,14 +30,14 @@ public static class FirstRunHost
             // Built lazily and adopted through Set, so the first read also persists the
             // revalidated marks.
             if (_flow is null)
-                Set(RevalidatedLaunch(isConfigured: HasViewAccount));
+                Set(RevalidatedLaunch(isConfigured: IsConfigured));
             // Set has just assigned _flow, so it is non-null here.
             return _flow!;
         }
     }
 
-    /// <summary>Whether a complete view account is on disk.</summary>
-    static bool HasViewAccount => AppConfig.Load() is not AppConfig.Missing;
+    /// <summary>Whether the config on disk holds an invite code.</summary>
+    static bool IsConfigured => AppConfig.Load() is not AppConfig.Missing;
 
     static FirstRunFlow RevalidatedLaunch(bool isConfigured)
     {

@@ -219,7 +219,7 @@ public partial class PersonWindow : Window
             _editors.Clear();
             foreach (var field in EditableFields(_draft.CallType))
             {
-                var zh = Loc.I.Language == AppLanguage.En ? field.Label.En : field.Label.Zh;
+                var label = Loc.I.Language == AppLanguage.En ? field.Label.En : field.Label.Zh;
                 var box = new TextBox
                 {
                     AcceptsReturn = true,
@@ -229,7 +229,7 @@ public partial class PersonWindow : Window
                     VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                     Tag = field.Key,
                 };
-                AutomationProperties.SetName(box, zh);
+                AutomationProperties.SetName(box, label);
 
                 var revert = new Button
                 {
@@ -238,7 +238,7 @@ public partial class PersonWindow : Window
                     FontSize = 11.5,
                     Tag = field.Key,
                 };
-                AutomationProperties.SetName(revert, Loc.T(Strings.PeopleRevert) + " " + zh);
+                AutomationProperties.SetName(revert, Loc.T(Strings.PeopleRevert) + " " + label);
                 var state = new TextBlock { FontSize = 11.5, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Foreground = ObvitiaTheme.Secondary };
                 var sources = new TextBlock { FontSize = 11.5, Margin = new Thickness(0, 4, 0, 0), Foreground = ObvitiaTheme.Secondary };
 
@@ -246,7 +246,7 @@ public partial class PersonWindow : Window
                 DockPanel.SetDock(revert, Dock.Right);
                 header.Children.Add(revert);
                 var titleRow = new StackPanel { Orientation = Orientation.Horizontal };
-                titleRow.Children.Add(new TextBlock { Text = zh, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+                titleRow.Children.Add(new TextBlock { Text = label, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
                 titleRow.Children.Add(state);
                 header.Children.Add(titleRow);
 
@@ -486,13 +486,13 @@ public partial class PersonWindow : Window
         try { profile = CounterpartAnalyst.Imported(text, SelectedCallType, NowMillis()); }
         catch (CounterpartAnalyst.ParseException ex)
         {
-            var l = ex.Kind switch
+            var message = ex.Kind switch
             {
                 CounterpartAnalyst.ParseFailure.NotJson => Strings.PeopleImportNotJson,
                 CounterpartAnalyst.ParseFailure.WrongShape => Strings.PeopleImportWrongShape,
                 _ => Strings.PeopleImportEmpty,
             };
-            ShowError(Loc.T(l));
+            ShowError(Loc.T(message));
             return;
         }
         InfoText.Text = "";

@@ -24,7 +24,7 @@ public static class SummaryMapExport
     {
         // Sanitize can leave nothing, for example a title of only illegal characters, so an empty
         // result falls back to the bare "mindmap.png".
-        string safe = Session.Archive.MeetingArchiveNaming.Sanitize(title);
+        string safe = MeetingArchiveNaming.Sanitize(title);
         return safe.Length == 0 ? "mindmap.png" : safe + "-mindmap.png";
     }
 
