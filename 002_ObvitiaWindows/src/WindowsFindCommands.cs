@@ -2,7 +2,6 @@ using Obvitia.Cards;
 using Obvitia.Cards.Home;
 using Obvitia.Cards.Onboarding;
 using Obvitia.Session.Localization;
-using Zh = Obvitia.Cards.Onboarding.OnboardingCopy;
 
 namespace Obvitia.Windows;
 
@@ -11,7 +10,7 @@ namespace Obvitia.Windows;
 /// </summary>
 internal static class WindowsFindCommands
 {
-    private static FindText Copy(string key) => new(Zh.Get(key, "zh"), Zh.Get(key, "en"));
+    private static FindText Copy(string key) => new(OnboardingCopy.Get(key, "zh"), OnboardingCopy.Get(key, "en"));
     private static FindText Of(L l) => new(l.Zh, l.En);
 
     public static IReadOnlyList<FindCommand> Make(IReadOnlyList<PromptScenario> offered)
@@ -19,8 +18,8 @@ internal static class WindowsFindCommands
         // Settings entries show a path made by filling the section label into the findPathSettings
         // copy for each language.
         FindText SettingsPath(FindText section) => new(
-            Zh.Fill(Copy("findPathSettings").Zh, new Dictionary<string, string> { ["section"] = section.Zh }),
-            Zh.Fill(Copy("findPathSettings").En, new Dictionary<string, string> { ["section"] = section.En }));
+            OnboardingCopy.Fill(Copy("findPathSettings").Zh, new Dictionary<string, string> { ["section"] = section.Zh }),
+            OnboardingCopy.Fill(Copy("findPathSettings").En, new Dictionary<string, string> { ["section"] = section.En }));
         var commands = new List<FindCommand>
         {
             new("home", Copy("navHome"), "main 主页", Copy("navHome"), new FindDestination.Home()),
@@ -48,8 +47,8 @@ internal static class WindowsFindCommands
             // Ids are built from the scenario's wire name, so they stay unique only while wire
             // names do.
             commands.Add(new FindCommand($"new-activity-{PromptScenarioText.Wire(scenario)}",
-                new FindText(Zh.Fill(Copy("findNewActivityOfType").Zh, new Dictionary<string, string> { ["type"] = label.Zh }),
-                    Zh.Fill(Copy("findNewActivityOfType").En, new Dictionary<string, string> { ["type"] = label.En })),
+                new FindText(OnboardingCopy.Fill(Copy("findNewActivityOfType").Zh, new Dictionary<string, string> { ["type"] = label.Zh }),
+                    OnboardingCopy.Fill(Copy("findNewActivityOfType").En, new Dictionary<string, string> { ["type"] = label.En })),
                 scenario switch
                 {
                     PromptScenario.Interview => "job interview candidate 求职 面试 面试者",
