@@ -16,7 +16,7 @@ public static class SummaryVersions
     {
         var all = new List<Version>();
 
-        var currentPath = Path.Combine(folder, "summary.md");
+        var currentPath = Path.Combine(folder, MeetingArchiveWriter.SummaryFileName);
         if (File.Exists(currentPath))
         {
             var current = SummaryRecord.Read(folder);
@@ -47,13 +47,13 @@ public static class SummaryVersions
     /// record cannot be read.
     /// </summary>
     public static int Count(string folder) =>
-        (File.Exists(Path.Combine(folder, "summary.md")) ? 1 : 0) + OlderMarkdownFiles(folder).Count();
+        (File.Exists(Path.Combine(folder, MeetingArchiveWriter.SummaryFileName)) ? 1 : 0) + OlderMarkdownFiles(folder).Count();
 
     /// The current summary retires: moved into '<c>summaries/</c>' under the name of when it
     /// was made, its record alongside. Null when there is nothing to move.
     internal static Moved? ArchiveCurrent(string folder)
     {
-        var currentPath = Path.Combine(folder, "summary.md");
+        var currentPath = Path.Combine(folder, MeetingArchiveWriter.SummaryFileName);
         if (!File.Exists(currentPath)) return null;
 
         // A current summary with no record has no other name: the file is the only thing saying
@@ -91,7 +91,7 @@ public static class SummaryVersions
 
             // After the markdown has gone: a move that failed has not moved the record's file
             // with it.
-            var oldRecord = Path.Combine(folder, "summary.json");
+            var oldRecord = Path.Combine(folder, SummaryRecord.FileName);
             var recordTarget = Path.Combine(directory, stem + ".json");
             var hadRecord = File.Exists(oldRecord);
             try
@@ -116,7 +116,7 @@ public static class SummaryVersions
     /// the current spot it is the older version that ought to stay there.
     internal static void Restore(Moved moved, string folder)
     {
-        var currentPath = Path.Combine(folder, "summary.md");
+        var currentPath = Path.Combine(folder, MeetingArchiveWriter.SummaryFileName);
         if (File.Exists(currentPath)) return;
 
         // The markdown goes back before the record, so a failure here leaves both files in the
@@ -127,7 +127,7 @@ public static class SummaryVersions
         try
         {
             if (moved.Record != null)
-                File.Move(markdownRecord, Path.Combine(folder, "summary.json"), overwrite: false);
+                File.Move(markdownRecord, Path.Combine(folder, SummaryRecord.FileName), overwrite: false);
             else File.Delete(markdownRecord);
         }
         catch (Exception) { } // the summary is back, which is what matters
@@ -146,8 +146,8 @@ public static class SummaryVersions
             return;
         }
 
-        RemoveFile(Path.Combine(folder, "summary.md"));
-        try { File.Delete(Path.Combine(folder, "summary.json")); } catch (Exception) { }
+        RemoveFile(Path.Combine(folder, MeetingArchiveWriter.SummaryFileName));
+        try { File.Delete(Path.Combine(folder, SummaryRecord.FileName)); } catch (Exception) { }
 
         // Asked again afterwards: 'List' is whatever is actually there, not what the caller
         // looked at before it asked.
@@ -164,11 +164,11 @@ public static class SummaryVersions
     {
         // Throws if a current summary has reappeared in the meantime; the older version then stays
         // where it is.
-        File.Move(next.MarkdownPath, Path.Combine(folder, "summary.md"), overwrite: false);
+        File.Move(next.MarkdownPath, Path.Combine(folder, MeetingArchiveWriter.SummaryFileName), overwrite: false);
         var record = Path.ChangeExtension(next.MarkdownPath, ".json");
         if (File.Exists(record))
         {
-            try { File.Move(record, Path.Combine(folder, "summary.json"), overwrite: false); }
+            try { File.Move(record, Path.Combine(folder, SummaryRecord.FileName), overwrite: false); }
             catch (Exception) { } // a summary with no stamp still comes up
         }
     }
@@ -224,8 +224,8 @@ public static class SummaryVersions
         var cut = stem.LastIndexOf('-');
         // A stem with no '-' or a non-numeric tail counts as 0; the sign is allowed, so a tail
         // like "-5" after the cut reads as a number rather than 0.
-        return cut >= 0 && long.TryParse(stem[(cut + 1)..], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var generic)
-            ? generic
+        return cut >= 0 && long.TryParse(stem[(cut + 1)..], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var number)
+            ? number
             : 0;
     }
 
