@@ -19,15 +19,12 @@ public static class InterviewDossier
         return ExpectedTags.Where(t => !present.Contains(t)).ToList();
     }
 
-    /// <summary>Grapheme count used for every budget check.</summary>
-    private static int GraphemeCount(string s) => ProfileBounds.GraphemeCount(s);
-
     public static string ComposedPersona(AnalystProfile profile)
     {
         string persona = profile.BackgroundMerged.Trim();
 
         // Drop-only loops: a cell that does not fit is skipped, later ones may still fit.
-        int Remaining() => ProfileBounds.MaxBackgroundCharacters - GraphemeCount(persona);
+        int Remaining() => ProfileBounds.MaxBackgroundCharacters - ProfileBounds.GraphemeCount(persona);
 
         int storiesDropped = 0;
         var stories = profile.Stories;
@@ -45,8 +42,8 @@ public static class InterviewDossier
                 string candidate = block.Length == 0 ? cell : $"{block} ‖ {cell}";
                 // The story is kept when the 36-grapheme header, the whole candidate block and 120
                 // more fit. Example: with 1000 remaining, the candidate may reach 844.
-                if (GraphemeCount(" 【STORY_BANK】按问题类型匹配标签选用，不要每次都用同一个: ") +
-                    GraphemeCount(candidate) + 120 <= Remaining())
+                if (ProfileBounds.GraphemeCount(" 【STORY_BANK】按问题类型匹配标签选用，不要每次都用同一个: ") +
+                    ProfileBounds.GraphemeCount(candidate) + 120 <= Remaining())
                 {
                     block = candidate;
                 }
@@ -68,8 +65,8 @@ public static class InterviewDossier
                 string cell = "· " + p.Topic + ": " + p.Answer;
                 string candidate = block.Length == 0 ? cell : $"{block} ‖ {cell}";
                 // Same rule as the story bank, with a margin of 60.
-                if (GraphemeCount(" 【PREPARED_ANSWERS】敏感/背景类问题一律引用这里的说法，不要现场生成: ") +
-                    GraphemeCount(candidate) + 60 <= Remaining())
+                if (ProfileBounds.GraphemeCount(" 【PREPARED_ANSWERS】敏感/背景类问题一律引用这里的说法，不要现场生成: ") +
+                    ProfileBounds.GraphemeCount(candidate) + 60 <= Remaining())
                 {
                     block = candidate;
                 }
@@ -83,7 +80,7 @@ public static class InterviewDossier
 
         var missing = MissingTags(stories);
         // The gap note is added only when at least 80 graphemes of the budget remain.
-        if (missing.Count > 0 && GraphemeCount(persona) + 80 <= ProfileBounds.MaxBackgroundCharacters)
+        if (missing.Count > 0 && ProfileBounds.GraphemeCount(persona) + 80 <= ProfileBounds.MaxBackgroundCharacters)
         {
             persona = persona + " 【故事缺口】以下类别没有现成故事: " +
                 string.Join("、", missing) +
@@ -109,7 +106,7 @@ public static class InterviewDossier
     public static string DossierBody(AnalystProfile bounded)
     {
         string composed = ComposedPersona(bounded);
-        if (GraphemeCount(composed) > ProfileBounds.MaxBackgroundCharacters)
+        if (ProfileBounds.GraphemeCount(composed) > ProfileBounds.MaxBackgroundCharacters)
         {
             composed = ProfileBounds.GraphemePrefix(composed, ProfileBounds.MaxBackgroundCharacters);
         }
@@ -135,19 +132,19 @@ public static class InterviewDossier
         {
             return body;
         }
-        if (GraphemeCount(body) + GraphemeCount(tail) <= ProfileBounds.MaxBackgroundCharacters)
+        if (ProfileBounds.GraphemeCount(body) + ProfileBounds.GraphemeCount(tail) <= ProfileBounds.MaxBackgroundCharacters)
         {
             return body + tail;
         }
         // The cut also makes room for the notice itself. Example: body 14900 and tail 300 give
         // overflow 200. The 25-grapheme notice raises it to 225, and 14675 + 25 + 300 = 15000.
         // The notice is measured with the number it will carry, which can have one digit more.
-        int overflow = GraphemeCount(body) + GraphemeCount(tail) - ProfileBounds.MaxBackgroundCharacters;
-        overflow += GraphemeCount(Notice(overflow + GraphemeCount(Notice(overflow))));
+        int overflow = ProfileBounds.GraphemeCount(body) + ProfileBounds.GraphemeCount(tail) - ProfileBounds.MaxBackgroundCharacters;
+        overflow += ProfileBounds.GraphemeCount(Notice(overflow + ProfileBounds.GraphemeCount(Notice(overflow))));
         // When the tail alone exceeds the budget, the whole body is cut and the tail is kept in
         // full.
-        overflow = Math.Min(overflow, GraphemeCount(body));
-        return ProfileBounds.GraphemePrefix(body, GraphemeCount(body) - overflow) + Notice(overflow) + tail;
+        overflow = Math.Min(overflow, ProfileBounds.GraphemeCount(body));
+        return ProfileBounds.GraphemePrefix(body, ProfileBounds.GraphemeCount(body) - overflow) + Notice(overflow) + tail;
     }
 
     /// <summary>The tag categories an interview prep pack is expected to carry
