@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     private SpeakerAttribution? _attr;
     private string _cardModel = "deepseek-v4-flash";
     private EndpointFailoverDecider _endpointDecider = new();
-    private readonly PromptCardTriggerDriver _trigger = new(AutoTriggerNoiseFilter.QuietPeriodMs, AutoTriggerNoiseFilter.FastPathQuietPeriodMs);
+    private readonly PromptCardTriggerDriver _trigger = new();
     private DateTimeOffset _lastConsentCheck = DateTimeOffset.MinValue;
     private const int ConsentRecheckMs = 2000;
     private int _cardFedCount, _calFedCount, _cardBusy;
