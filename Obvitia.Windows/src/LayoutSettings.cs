@@ -6,8 +6,7 @@ using System.Text.Json.Serialization;
 namespace Obvitia.Windows;
 
 /// <summary>
-/// 浮窗非边框布局偏好——**本机**单设备设置（
-/// 浮动但非置顶不进「偏好随账号多设备同步」白名单，Mac IslandLayout.swift:13-18）。
+/// 浮窗非边框布局偏好——**本机**单设备设置（浮动但非置顶不进「偏好随账号多设备同步」白名单，Mac IslandLayout.swift:13-18）。
 ///
 /// 边框属性面板收纳的那组
 /// 非边框按钮：字号调节 + 会中/会后置顶。拖拽排列与透明度审议后砍掉。
